@@ -3,7 +3,6 @@ using System.Text.Json;
 using Dapper;
 
 using EvnoRio.DataAccess;
-using EvnoRio.Model;
 
 namespace ZoneEyeLogWS.Repositories
 {

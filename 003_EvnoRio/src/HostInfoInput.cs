@@ -72,7 +72,7 @@ namespace EvnoRio
             if (s.Length == 0) { error = null; return true; }
 
             var list = new List<int>();
-            foreach (string part in s.Split(',', StringSplitOptions.TrimEntries))
+            foreach (string part in s.Split(',').Select(p => p.Trim()))
             {
                 if (part.Length == 0) continue;
                 if (!int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out int value)

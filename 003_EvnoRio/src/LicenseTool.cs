@@ -10,8 +10,8 @@ namespace EvnoRio
     public class LicenseTool
     {
         // 固定 AES 金鑰與 IV
-        private static readonly string AesKey = "PLACEHOLDER_KEY!";
-        private static readonly string AesIV = "PLACEHOLDER_IV!!";
+        internal static readonly string AesKey = "PLACEHOLDER_KEY!";
+        internal static readonly string AesIV = "PLACEHOLDER_IV!!";
 
         /// <summary>
         /// 動態生成授權碼

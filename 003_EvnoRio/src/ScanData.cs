@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using EvnoRio.DataAccess;
-using EvnoRio.Constants;
 using EvnoRio.Repositories;
 
 namespace EvnoRio

@@ -1,4 +1,5 @@
 using EvnoRio;
+using TimeoutException = System.ServiceProcess.TimeoutException;
 
 /// <summary>
 /// Stops the listed services on construction and restarts on Dispose only those this instance
@@ -20,7 +21,7 @@ public class ServiceSuspender : IDisposable
         {
             try
             {
-                var sc = new System.ServiceProcess.ServiceController(svc);
+                var sc = new ServiceController(svc);
                 if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Running)
                 {
                     sc.Stop();
@@ -81,7 +82,7 @@ public class ServiceSuspender : IDisposable
         {
             try
             {
-                var sc = new System.ServiceProcess.ServiceController(svc);
+                var sc = new ServiceController(svc);
                 // A service that is no longer Stopped, for example one restarted by someone else,
                 // is left alone.
                 if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)

@@ -191,7 +191,7 @@ namespace EvnoRio
                     ActionLogger.WriteInstant(
                         null,
                         service,
-                        EvnoRio.Enum.ActionType.ZoneEyeSettingsSave,
+                        EvnoRio.Enum.ActionType.ConfigChange,
                         "Fail",
                         "PathValidation",
                         null,

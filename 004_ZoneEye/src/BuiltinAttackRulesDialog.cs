@@ -6,7 +6,7 @@ namespace ZoneEye;
 /// <summary>
 /// 內建攻擊特徵設定：整體開關與逐條啟用／停用，存入 DbKeywordAttackRuleSetting。
 /// </summary>
-internal sealed class BuiltinAttackRulesDialog : Form
+public sealed class BuiltinAttackRulesDialog : Form
 {
     private readonly DbKeywordCheckConfigRepository _repo;
     private readonly CheckBox chkEnabled = new() { Text = "啟用內建攻擊特徵檢查", AutoSize = true, Dock = DockStyle.Top };

@@ -483,7 +483,7 @@ namespace ZoneEye
                     lblRulePack.Text = $"規則更新：{st.PackId}（發行 {issued}，{st.RuleCount} 條）使用中";
                     lblRulePack.ForeColor = Color.DarkGreen;
                     break;
-                case EvnoRio.DbKeyword.RulePackState.NotAuthorized:
+                case EvnoRio.DbKeyword.RulePackState.NotSubscribed:
                     lblRulePack.Text = $"規則更新：{st.PackId} 暫停使用（授權非訂閱，只使用內建規則）";
                     lblRulePack.ForeColor = Color.Firebrick;
                     break;

@@ -15,7 +15,8 @@ namespace ZoneEye
         {
             try
             {
-                string driveLetter = "C";
+                // 系統磁碟（Windows 為 C；Mono/Linux 沒有 SystemDirectory，用根目錄 /）
+                string driveLetter = Environment.SystemDirectory == "" ? "/" : Environment.SystemDirectory.Substring(0, 1);
 
                 // 檢查磁碟是否存在
                 if (!DriveInfo.GetDrives().Any(d => d.Name.StartsWith(driveLetter) && d.IsReady))

@@ -99,14 +99,14 @@ namespace ZoneEye {
                         });
                     }
                 } else {
-                    EvnoRio.Utility.WriteLog(EventCode.LoginFailed, "【登入失敗】");
+                    EvnoRio.Utility.WriteLog(EventCode.LoginFailPassword, "【登入失敗】");
                     MessageBox.Show("登入失敗：密碼錯誤!");
                     txbPwd.Text = string.Empty;
                 }
             }
             catch (Exception)
             {
-                EvnoRio.Utility.WriteLog(EventCode.LoginError, "【登入失敗】");
+                EvnoRio.Utility.WriteLog(EventCode.LoginFailOther, "【登入失敗】");
                 MessageBox.Show("登入失敗：發生意外錯誤，請與軟體廠商聯繫!");
             }
         }

@@ -1,4 +1,3 @@
-using CircularProgressBar;
 using System.ComponentModel;
 
 namespace ZoneEye;

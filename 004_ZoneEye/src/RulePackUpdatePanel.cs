@@ -7,7 +7,7 @@ namespace ZoneEye;
 /// <summary>
 /// 「規則更新」分頁：顯示目前規則更新檔狀態，並啟動匯入流程。
 /// </summary>
-internal sealed class RulePackUpdatePanel : UserControl
+public sealed class RulePackUpdatePanel : UserControl
 {
     private readonly Label lblStatus = new() { AutoSize = true, Location = new Point(16, 20) };
 
@@ -42,7 +42,7 @@ internal sealed class RulePackUpdatePanel : UserControl
         lblStatus.Text = st.State switch
         {
             RulePackState.None => "規則更新：未匯入（只使用內建規則；規則更新為訂閱方案功能）",
-            RulePackState.Active => $"規則更新：{st.PackId}（發行 {st.IssuedAt}，{st.RuleCount} 條）使用中",
+            RulePackState.Active => $"規則更新：{st.PackId}（發行 {(st.IssuedAt?.Length >= 10 ? st.IssuedAt.Substring(0, 10) : st.IssuedAt)}，{st.RuleCount} 條）使用中",
             RulePackState.NotSubscribed => $"規則更新：{st.PackId} 暫停使用（授權非訂閱，只使用內建規則）",
             _ => "規則更新：" + st.Message,
         };

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.ServiceProcess;
+using TimeoutException = System.ServiceProcess.TimeoutException;
 using System.Windows.Forms;
 
 public class ServiceUI
@@ -68,6 +69,17 @@ public static class ServiceHelper
     {
         using var sc = new ServiceController(serviceName);
         return sc.Status;
+    }
+    /// <summary>The start mode as the item bound to the settings tab's start-mode ComboBox.</summary>
+    public static KeyValuePair<string, string> GetServiceStartMode(string serviceName)
+    {
+        using var sc = new ServiceController(serviceName);
+        return sc.StartType switch
+        {
+            ServiceStartMode.Automatic => new KeyValuePair<string, string>("自動", "Auto"),
+            ServiceStartMode.Disabled => new KeyValuePair<string, string>("停用", "Disabled"),
+            _ => new KeyValuePair<string, string>("手動", "Manual"),
+        };
     }
     public static bool SafeStopService(string serviceName, Action<string>? notifyUser = null)
     {

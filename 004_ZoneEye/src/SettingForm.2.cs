@@ -8,13 +8,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using EvnoRio;
-using EvnoRio.Common;
 using EvnoRio.Enum;
 using System.ServiceProcess;
 using ZoneEye.Module;
 using System.Diagnostics;
 using System.Security.Principal;
-using CircularProgressBar;
 using EvnoRio.Repositories;
 using System.Net.Http;
 using System.Net;
@@ -47,7 +45,7 @@ namespace ZoneEye
                             await Task.Run(() =>
                             {
                                 _excludePathRepo.DeleteExcludePath(folder, filePath);
-                                EvnoRio.Utility.WriteLog(EventCode._5105, "【刪除排除檔案】：" + filePath);
+                                EvnoRio.Utility.WriteLog(EventCode.ExcludeFileRemoved, "【刪除排除檔案】：" + filePath);
                             });
 
                             // The reload runs through Invoke because the list control belongs to
@@ -59,7 +57,7 @@ namespace ZoneEye
                                 GetData4ExcludeLV(
                                     LV.Items[LV.SelectedIndices[0]].SubItems[1].Text,
                                     LV.Items[LV.SelectedIndices[0]].SubItems[2].Text,
-                                    LV3, ExcludeItemType.Path);
+                                    LV3, ExcludeItemType.File);
                             }));
 
                             // The services are restarted after each change to the exclude list.
@@ -233,7 +231,7 @@ namespace ZoneEye
                 GetData4ExcludeLV(
                     LV.Items[LV.SelectedIndices[0]].SubItems[1].Text,
                     LV.Items[LV.SelectedIndices[0]].SubItems[2].Text,
-                    LV4, ExcludeItemType.GlobalFile);
+                    LV4, ExcludeItemType.Global);
 
                 Utility.RestartServices();
             }
@@ -263,7 +261,7 @@ namespace ZoneEye
                             await Task.Run(() =>
                             {
                                 _excludePathRepo.DeleteGlobalExcludePath(folder, filePath);
-                                EvnoRio.Utility.WriteLog(EventCode._5105, "【刪除排除檔案】：" + filePath);
+                                EvnoRio.Utility.WriteLog(EventCode.ExcludeFileRemoved, "【刪除排除檔案】：" + filePath);
                             });
 
                             this.Invoke(new Action(() =>
@@ -271,7 +269,7 @@ namespace ZoneEye
                                 GetData4ExcludeLV(
                                     LV.Items[LV.SelectedIndices[0]].SubItems[1].Text,
                                     LV.Items[LV.SelectedIndices[0]].SubItems[2].Text,
-                                    LV4, ExcludeItemType.GlobalFile);
+                                    LV4, ExcludeItemType.Global);
                             }));
 
                             Utility.RestartServices();
@@ -397,7 +395,7 @@ namespace ZoneEye
                     svcResult = "同步服務狀態調整失敗：" + svcEx.Message;
                 }
 
-                EvnoRio.Utility.WriteLog(EvnoRio.Enum.EventCode._5203,
+                EvnoRio.Utility.WriteLog(EvnoRio.Enum.EventCode.SyncSettingChanged,
                     $"【異動中央同步設定】：網址={url}，間隔={(int)numSyncInterval.Value}分鐘，" +
                     $"啟用={chkSyncEnabled.Checked}，金鑰{(keyChanged ? "已變更" : "未變更")}，" + svcResult);
 
@@ -451,7 +449,7 @@ namespace ZoneEye
             }
             catch (Exception ex)
             {
-                EvnoRio.Utility.WriteLog(EventCode._9101, "初始化資料庫關鍵字檢查分頁失敗：" + ex.Message);
+                EvnoRio.Utility.WriteLog(EventCode.DbKeywordInitFail, "初始化資料庫關鍵字檢查分頁失敗：" + ex.Message);
             }
         }
 
@@ -802,7 +800,7 @@ namespace ZoneEye
                     // A copy of the leaf is built from, so Build works on an object this method
                     // owns and not on the instance passed to the TLS callback.
                     var leaf = new System.Security.Cryptography.X509Certificates.X509Certificate2(cert);
-                    if (chain.Build(leaf))
+                    if (chain.BuildTrusted(leaf))
                         return null;
 
                     // Empty status texts are dropped and duplicates removed. If nothing is left, a
@@ -834,13 +832,13 @@ namespace ZoneEye
                 // the auto-generate text.
                 switch (ZipPassword.GetState())
                 {
-                    case ZipPasswordState.Dpapi:
+                    case ZipPasswordState.Configured:
                         text = "已設定（以 Windows DPAPI 加密存放於 config.ini，只有這台電腦能解開）。";
                         break;
-                    case ZipPasswordState.LegacyAuto:
+                    case ZipPasswordState.Legacy:
                         text = "仍為舊版設定：第一次建立備份時會自動產生新密碼，並在背景把現有備份改用新密碼。";
                         break;
-                    case ZipPasswordState.DecryptFailed:
+                    case ZipPasswordState.Unreadable:
                         text = "設定值在這台電腦無法解密（可能是從其他電腦複製的設定檔）：第一次建立備份時會自動產生新密碼。";
                         break;
                     default:

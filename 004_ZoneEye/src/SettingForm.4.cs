@@ -1,6 +1,4 @@
 using Dapper;
-using Manufacturing.Resource.Module.Repositories;
-using ZoneEye.DGV;
 using EvnoRio;
 using System;
 using System.Collections;

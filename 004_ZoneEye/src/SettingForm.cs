@@ -583,9 +583,9 @@ namespace ZoneEye
             }
             防護資料夾_新增排除資料夾.Enabled = true;
             this.btnAddExcludeFile.Enabled = true;
-            GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV2, EvnoRio.Enum.ExcludeItemType.ExcludeFolder);
-            GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV3, EvnoRio.Enum.ExcludeItemType.ExcludeFile);
-            GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV4, EvnoRio.Enum.ExcludeItemType.CreateDateBeyond);
+            GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV2, EvnoRio.Enum.ExcludeItemType.Folder);
+            GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV3, EvnoRio.Enum.ExcludeItemType.File);
+            GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV4, EvnoRio.Enum.ExcludeItemType.Global);
         }
 
         private void btnAddExcludeFile_Click(object sender, EventArgs e)
@@ -656,7 +656,7 @@ namespace ZoneEye
                     try
                     {
                         _excludePathRepo.InsertBatchExcludeFiles(newFiles, extensVersionID);
-                        GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV3, EvnoRio.Enum.ExcludeItemType.ExcludeFile);
+                        GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV3, EvnoRio.Enum.ExcludeItemType.File);
                     }
                     catch (Exception ex)
                     {

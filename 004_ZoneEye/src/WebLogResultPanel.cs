@@ -338,7 +338,7 @@ namespace ZoneEye
                 // Capped at 2000 runs per query.
                 foreach (var r in NewRepo().GetRuns(st, ed).Take(2000))
                 {
-                    var it = NewItem(seq++, Dt(r.StartTime), r.SiteName, WebLogSettingForm.RunStatusText(r.Status), r.Lines.ToString("N0"),
+                    var it = NewItem(seq++, Dt(r.StartTime), r.SiteName, WebLogCheckForm.RunStatusText(r.Status), r.Lines.ToString("N0"),
                         N(r.Requests), N(r.NotFound), N(r.ServerErrors), SizeText(r.BytesRead), SizeText(r.BytesHashed),
                         r.CpuMs.ToString("N0"), (r.LagSeconds / 60).ToString("N0"),
                         r.Findings.ToString(), r.IntegrityAlerts.ToString(), r.StopReason, Clean(r.Message, 400));

@@ -161,7 +161,8 @@ namespace ZoneEye
 
         private void GetLience()
         {
-            string strValue = (string)(Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\PrinoRen\\ZoneEye", "LKey", "查無授權資料，請洽悅鼎軟體。"));
+            // 機碼不存在時為 null（Mono 的 Registry.GetValue 此時回傳預設值，故改由 OpenSubKey 讀取）
+            string strValue = (string)Registry.LocalMachine.OpenSubKey(@"Software\PrinoRen\ZoneEye")?.GetValue("LKey", "查無授權資料，請洽悅鼎軟體。");
 
             if (strValue != null)
             {
@@ -217,7 +218,8 @@ namespace ZoneEye
         private void CheckDrive()
         {
 
-            DriveInfo driveInfo = new DriveInfo("C");
+            // 系統磁碟（Windows 為 C:\；Mono/Linux 沒有 SystemDirectory，用根目錄 /）
+            DriveInfo driveInfo = new DriveInfo(Environment.SystemDirectory == "" ? "/" : Path.GetPathRoot(Environment.SystemDirectory));
 
             // 使用磁盤數據
             long totalSpace = driveInfo.TotalSize;

@@ -154,7 +154,7 @@ namespace EvnoRio.DbKeyword
                         bool behavior = domain == "web-behavior";
                         // Starts from a copy of the current parameters, so the existing rule's
                         // dictionary is not changed.
-                        var parameters = new Dictionary<string, double>(cur.Parameters, StringComparer.OrdinalIgnoreCase);
+                        var parameters = cur.Parameters.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
                         if (behavior && pr.Parameters != null)
                         {
                             foreach (var parameter in pr.Parameters)

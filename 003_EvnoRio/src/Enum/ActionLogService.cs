@@ -26,6 +26,11 @@ public static class ActionResult
     /// 表示動作已被略過（如加入排除清單中）。
     /// </summary>
     public const string Skip = "Skip";
+
+    /// <summary>
+    /// 備份不完整（部分項目無法讀取而未備份）的錯誤代碼。
+    /// </summary>
+    public const string PartialBackup = "PartialBackup";
 }
 
 /// <summary>

@@ -182,7 +182,7 @@ namespace EvnoRio.Licensing
             {
                 var scope = new ManagementScope(@"root\CIMV2");
                 var query = new ObjectQuery("SELECT UUID FROM Win32_ComputerSystemProduct");
-                using var searcher = new ManagementObjectSearcher(scope, query, new EnumerationOptions { Timeout = WmiTimeout });
+                using var searcher = new ManagementObjectSearcher(scope, query, new System.Management.EnumerationOptions { Timeout = WmiTimeout });
                 // Each object is disposed inside the loop, including on early return. The first
                 // row that passes NormalizeUuid wins.
                 foreach (ManagementBaseObject mo in searcher.Get())
@@ -219,7 +219,7 @@ namespace EvnoRio.Licensing
                 var macs = new List<string>();
                 var scope = new ManagementScope(@"root\CIMV2");
                 var query = new ObjectQuery("SELECT MACAddress, PNPDeviceID FROM Win32_NetworkAdapter WHERE PhysicalAdapter = TRUE");
-                using var searcher = new ManagementObjectSearcher(scope, query, new EnumerationOptions { Timeout = WmiTimeout });
+                using var searcher = new ManagementObjectSearcher(scope, query, new System.Management.EnumerationOptions { Timeout = WmiTimeout });
                 foreach (ManagementBaseObject mo in searcher.Get())
                     using (mo)
                     {

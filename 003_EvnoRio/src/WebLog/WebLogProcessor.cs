@@ -99,7 +99,7 @@ public static class WebLogProcessor
             // With no files left, every vanished file is treated as the oldest.
             bool wasOldest = oldestExisting is null || gone.LastWriteUtc <= oldestExisting.Value;
             bool pstsOld = opt.RetentionDays > 0 && (now - gone.LastWriteUtc) > TimeSpan.FromDays(opt.RetentionDays);
-            var kind = wasOldest && pstsOld ? WebLogIssueKind.CleanedUp : WebLogIssueKind.Disappeared;
+            var kind = wasOldest && pstsOld ? WebLogIssueKind.CleanedUp : WebLogIssueKind.Deleted;
             // State is dropped even when integrity checks are off, so a later file with the same
             // name starts fresh.
             if (!opt.IntegrityEnabled) { st.Files.Remove(gone.Name); continue; }
@@ -144,7 +144,7 @@ public static class WebLogProcessor
             else if (Math.Abs((f.CreationTimeUtc - fs.CreationUtc).TotalSeconds) > 2)
             {
                 if (opt.IntegrityEnabled)
-                    r.Issues.Add(Issue(src, f.Name, f.FullName, WebLogIssueKind.Recreated,
+                    r.Issues.Add(Issue(src, f.Name, f.FullName, WebLogIssueKind.Replaced,
                         $"建立時間由 {fs.CreationUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss} 變為 " +
                         $"{f.CreationTimeUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss}（原檔被刪除後重建）"));
                 fs = new WebLogFileState { Name = f.Name, CreationUtc = f.CreationTimeUtc, Offset = f.Length };

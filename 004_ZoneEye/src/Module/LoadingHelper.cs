@@ -28,11 +28,11 @@ namespace ZoneEye.Module
         /// The function runs on the calling UI context, so it may touch controls directly. The form
         /// is closed even if the function throws.
         /// </summary>
-        public static async Task ShowLoadingAsync(Func<Task> longRunningFunc, Form parent = null)
+        public static async Task ShowLoadingAsync(Func<Task> longRunningFunc, Form parentForm = null)
         {
             using (var loading = new LoadingForm())
             {
-                loading.Show(parent);
+                loading.Show(parentForm);
                 // The short delay lets the modeless form paint before the work begins.
                 await Task.Delay(100); // 給 UI 一點時間更新
 

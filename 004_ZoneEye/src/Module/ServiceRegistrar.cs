@@ -140,7 +140,7 @@ public static class ServiceRegistrar
         try
         {
             ActionLogger.WriteInstant(null, "GUI",
-                EvnoRio.Enum.ActionType.ServiceChange,
+                EvnoRio.Enum.ActionType.ConfigChange,
                 "Fail", "Service." + serviceName,
                 null, message, errorCode);
         }

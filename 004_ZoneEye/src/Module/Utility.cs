@@ -247,7 +247,7 @@ namespace ZoneEye.Module
         /// </summary>
         public static void ZipDirectory(string directory)
         {
-            if (!new EvnoRio.Utility().ZipDirectory(directory, null, "GUI", EvnoRio.Enum.ActionType.系統備份與回復))
+            if (!new EvnoRio.Utility().ZipDirectory(directory, null, "GUI", EvnoRio.Enum.ActionType.BackupZip))
             {
                 // 部分檔案被跳過 → 原始備份已保留；提示操作者以免誤以為已封存
                 MessageBox.Show(
@@ -258,7 +258,7 @@ namespace ZoneEye.Module
 
         public static void UnZipDirectory(string TargetDirectory, string ExtractedDirectory)
         {
-            new EvnoRio.Utility().UnZipDirectory(TargetDirectory, ExtractedDirectory, null, "GUI", EvnoRio.Enum.ActionType.系統資料封存);
+            new EvnoRio.Utility().UnZipDirectory(TargetDirectory, ExtractedDirectory, null, "GUI", EvnoRio.Enum.ActionType.BackupUnzip);
         }
 
         /// <summary>
@@ -398,14 +398,14 @@ namespace ZoneEye.Module
                 // 每個跳過項目逐筆寫 ActionLog（含具體原因），事後可追查缺了哪些檔案
                 foreach (var skipped in stats.Skipped)
                 {
-                    EvnoRio.Utility.LogWarning(EvnoRio.Enum.ActionType.備份複製略過, skipped);
+                    EvnoRio.Utility.LogWarning(EvnoRio.Enum.ActionType.FolderHashUpdate, skipped);
                 }
                 return stats;
             }
             catch (Exception ex)
             {
                 folderStructure = outStructure;
-                EvnoRio.Utility.WriteLog(EvnoRio.Enum.EventCode.計畫備份結構備份與雜湊結構產生失敗,
+                EvnoRio.Utility.WriteLog(EvnoRio.Enum.EventCode.HashBackupFail,
                     "【結構備份與雜湊結構產生失敗】：" + ex.Message);
                 EvnoRio.Utility.WriteLogToTextFile("StructureHash", ex.ToString());
                 // A failure of the whole copy is reported as one Skipped entry naming the source

@@ -61,7 +61,7 @@ namespace ZoneEyeUtilService
                 if (!Directory.Exists(protectPath))
                 {
                     Logger.Log("【警告】指定的保護資料夾不存在：" + protectPath, batchId);
-                    ActionLogger.WriteInstant(batchId, RecordSource.UtilService, ActionType.GenerateFileHash, ActionResult.Skip,
+                    ActionLogger.WriteInstant(batchId, ActionService.UtilService, ActionType.HashRebuild, ActionResult.Skip,
                         protectPath, null, "受保護資料夾不存在，略過重建");
                     continue;
                 }
@@ -92,7 +92,7 @@ namespace ZoneEyeUtilService
             // Old fingerprints are cleared before listing files, so an empty folder ends up with
             // none and gets no backup.
             _fileHashGenRepo.FileTableDetele(deleteParam);
-            ActionLogger.WriteInstant(batchId, RecordSource.UtilService, ActionType.ClearFileHash, ActionResult.Ok,
+            ActionLogger.WriteInstant(batchId, ActionService.UtilService, ActionType.HashClear, ActionResult.OK,
                 protectPath, null, "已清空此資料夾的舊指紋（FileTable）");
 
             // Includes every subdirectory; an unreadable subdirectory makes GetFiles throw before
@@ -101,14 +101,14 @@ namespace ZoneEyeUtilService
             if (allFiles.Length == 0)
             {
                 Logger.Log("該資料夾內沒有任何檔案，無需產生數位指紋：" + protectPath, batchId);
-                ActionLogger.WriteInstant(batchId, RecordSource.UtilService, ActionType.GenerateFileHash, ActionResult.Skip,
+                ActionLogger.WriteInstant(batchId, ActionService.UtilService, ActionType.HashRebuild, ActionResult.Skip,
                     protectPath, null, "該資料夾內沒有任何檔案，無需產生數位指紋");
                 return false;
             }
 
             // The scope starts at the total file count; SetCount later replaces it with the number
             // actually hashed.
-            var scope = ActionLogger.Begin(batchId, RecordSource.UtilService, ActionType.GenerateFileHash, protectPath, allFiles.Length);
+            var scope = ActionLogger.Begin(batchId, ActionService.UtilService, ActionType.HashRebuild, protectPath, allFiles.Length);
             int hashed = 0, skippedExcluded = 0;
             try
             {
@@ -164,7 +164,7 @@ namespace ZoneEyeUtilService
             {
                 Logger.Log("未設定 BackupPath，跳過資料夾備份與結構Hash：" + protectPath, batchId);
                 // 關鍵：沒備份的結果 — 日後若被改動/刪除時無法還原，必須明確記錄
-                ActionLogger.WriteInstant(batchId, RecordSource.UtilService, ActionType.SkipBackup, ActionResult.Skip,
+                ActionLogger.WriteInstant(batchId, ActionService.UtilService, ActionType.FolderHashUpdate, ActionResult.Skip,
                     protectPath, null, "未設定備份路徑（BackupPath），依設定跳過資料夾備份與結構指紋；日後即時監控將無法還原此資料夾");
                 return;
             }
@@ -173,7 +173,7 @@ namespace ZoneEyeUtilService
             // directory.
             var backupFolderName = Utility.GetValidFileName(protectPath) + "_Backup";
             var destinationBackupPath = Path.Combine(info.BackupPath, backupFolderName);
-            var backupScope = ActionLogger.Begin(batchId, RecordSource.UtilService, ActionType.BackupFolder, destinationBackupPath);
+            var backupScope = ActionLogger.Begin(batchId, ActionService.UtilService, ActionType.FolderHashUpdate, destinationBackupPath);
             try
             {
                 // 1. 刪除舊備份
@@ -199,7 +199,7 @@ namespace ZoneEyeUtilService
                 }
 
                 // 4. 壓縮備份 (傳入 batchId 讓 ZIP 歷程掛在同一輪底下)
-                var zipOk = new Utility().ZipDirectory(destinationBackupPath, batchId, RecordSource.UtilService, ActionType.ZipBackup);
+                var zipOk = new Utility().ZipDirectory(destinationBackupPath, batchId, ActionService.UtilService, ActionType.BackupZip);
                 if (!zipOk)
                 {
                     Logger.ErrLog("備份壓縮不完整（部分檔案無法讀取），備份資料夾已保留：" + destinationBackupPath,

@@ -25,7 +25,7 @@ public class ZoneEyeUtilWorker : BackgroundService
         SettingValidator.CheckAtStartup("UtilService");
 
         // 自我記錄：本服務啟動
-        ActionLogger.WriteInstant(batchId, "UtilService", ActionType.ServiceLifecycle,
+        ActionLogger.WriteInstant(batchId, "UtilService", ActionType.ServiceStart,
             "OK", message: "指紋重建服務啟動");
 
         // 整個重建作業是一個責任範圍（含服務暫停期間）
@@ -37,7 +37,7 @@ public class ZoneEyeUtilWorker : BackgroundService
             _logger.LogInformation("ZoneEyeUtilService 啟動，開始處理...");
 
             // 記錄暫停服務的決定（重建期間停掉監控/紀錄服務避免誤報）
-            ActionLogger.WriteInstant(batchId, "UtilService", ActionType.MaintenanceOp, "OK",
+            ActionLogger.WriteInstant(batchId, "UtilService", ActionType.WatcherPause, "OK",
                 target: "ZoneEye、ZoneEyePeriod、ZoneEyeLogs",
                 message: "重建期間暫停即時監控、完整性驗證、系統紀錄三個服務，避免重建過程被當成異動");
 
@@ -95,7 +95,7 @@ public class ZoneEyeUtilWorker : BackgroundService
         if (!File.Exists(recoverFilePath))
         {
             _logger.LogWarning("找不到復原清單 RecoverServices.txt，略過復原流程。");
-            ActionLogger.WriteInstant(batchId, "UtilService", ActionType.MaintenanceOp, "Skip",
+            ActionLogger.WriteInstant(batchId, "UtilService", ActionType.WatcherResume, "Skip",
                 target: recoverFilePath, message: "找不到復原清單 RecoverServices.txt，未重新啟動任何服務");
             return;
         }
@@ -112,7 +112,7 @@ public class ZoneEyeUtilWorker : BackgroundService
                 // 名單內的服務停著就啟動一次（不限原本是否自動啟動）
                 if (sc.Status == ServiceControllerStatus.Stopped)
                 {
-                    using ActionScope startScope = ActionLogger.Begin(batchId, "UtilService", ActionType.ServiceLifecycle,
+                    using ActionScope startScope = ActionLogger.Begin(batchId, "UtilService", ActionType.ServiceStart,
                         target: svc, message: "指紋重建完成，重新啟動服務");
                     try
                     {
@@ -131,7 +131,7 @@ public class ZoneEyeUtilWorker : BackgroundService
                 }
                 else
                 {
-                    ActionLogger.WriteInstant(batchId, "UtilService", ActionType.ServiceLifecycle, "Skip",
+                    ActionLogger.WriteInstant(batchId, "UtilService", ActionType.ServiceStart, "Skip",
                         target: svc, message: $"服務目前狀態為 {sc.Status}，不需重新啟動");
                 }
             }

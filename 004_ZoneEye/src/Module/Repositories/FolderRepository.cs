@@ -105,6 +105,15 @@ namespace ZoneEye.Module.Repositories
             }
 
         }
+
+        /// <summary>Folder and Path of every protected folder (the other FolderTable properties stay at their defaults).</summary>
+        public List<FolderTable> GetAllProtectFolders()
+        {
+            using (IDbConnection db = _dbProvider.GetConnection())
+            {
+                return db.Query<FolderTable>("SELECT Folder, Path FROM FolderTable ORDER BY CreateDate DESC").ToList();
+            }
+        }
     }
 
     public class FolderTable

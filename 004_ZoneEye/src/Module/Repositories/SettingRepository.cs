@@ -118,7 +118,7 @@ namespace ZoneEye.Module.Repositories
                     IsolationPath = System.IO.Path.GetFullPath(isolationPath)
                 });
 
-                EvnoRio.Utility.WriteLog(EvnoRio.Enum.EventCode.SET_EVENT, $"【異動備份與隔離設定】：原始{oldValue}，異動{newValue}");
+                EvnoRio.Utility.WriteLog(EvnoRio.Enum.EventCode.BackupIsolationSettingChanged, $"【異動備份與隔離設定】：原始{oldValue}，異動{newValue}");
                 EvnoRio.ActionLogger.WriteConfigChange("BackupPath", setting?.BackupPath, System.IO.Path.GetFullPath(backupPath));
                 EvnoRio.ActionLogger.WriteConfigChange("IsolationPath", setting?.IsolationPath, System.IO.Path.GetFullPath(isolationPath));
             }

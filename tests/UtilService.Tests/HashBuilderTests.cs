@@ -1,0 +1,43 @@
+using System.IO;
+using Dapper;
+using EvnoRio;
+using EvnoRio.DataAccess;
+using ZoneEye.Module.Repositories;
+using ZoneEyeUtilService;
+
+public class HashBuilderTests
+{
+    [Fact]
+    public void RebuildAllHashes_HashesAndBacksUpEachFolder_SkipsMissingOnesAndBackupWithoutPath()
+    {
+        TestDb.Create();
+        string a = TestDb.TempDir(), backup = TestDb.TempDir(), missing = a + "-missing";
+        Directory.CreateDirectory(Path.Combine(a, "sub"));
+        Directory.CreateDirectory(Path.Combine(a, "skip"));
+        foreach (var f in new[] { "keep.txt", "sub/keep.txt", "secret.txt", "skip/x.txt" })
+            File.WriteAllText(Path.Combine(a, f), f);
+        var db = DatabaseFactory.CreateDatabaseProvider(Utility.DatabaseType, Utility.ConnectionString);
+        var folders = new FolderRepository(db, Utility.DatabaseType);
+        folders.InsertFolder("A", a);
+        folders.InsertFolder("B", missing);
+        var excludes = new ExcludePathRepository(db, Utility.DatabaseType);
+        excludes.InsertExcludePath("A", Path.Combine(a, "skip"));
+        excludes.InsertBatchExcludeFiles(new List<string> { Path.Combine(a, "secret.txt") }, "A");
+        using var conn = db.GetConnection();
+        conn.Execute("UPDATE Setting SET BackupPath = @backup", new { backup });
+
+        Assert.Equal(1, HashBuilder.RebuildAllHashes("batch1"));
+        Assert.Equal(new[] { Path.Combine(a, "keep.txt"), Path.Combine(a, "sub", "keep.txt") },
+            conn.Query<string>("SELECT FilePath FROM FileTable ORDER BY FilePath"));
+        Assert.NotEmpty(Directory.GetFiles(backup, "*.zip", SearchOption.AllDirectories));
+        var folderA = conn.QuerySingle("SELECT Hash, LastCheckDate FROM FolderTable WHERE Folder = 'A'");
+        Assert.False(string.IsNullOrEmpty((string)folderA.Hash));
+        Assert.NotNull(folderA.LastCheckDate);
+        Assert.Null(conn.QuerySingle<string>("SELECT Hash FROM FolderTable WHERE Folder = 'B'"));
+        Assert.Equal(1, conn.QuerySingle<int>("SELECT COUNT(*) FROM ActionLog WHERE BatchId = 'batch1' AND Target = @missing AND Result = 'Skip'", new { missing }));
+
+        conn.Execute("UPDATE Setting SET BackupPath = ''");
+        Assert.Equal(1, HashBuilder.RebuildAllHashes("batch2"));
+        Assert.Equal(1, conn.QuerySingle<int>("SELECT COUNT(*) FROM ActionLog WHERE BatchId = 'batch2' AND Target = @a AND Result = 'Skip'", new { a }));
+    }
+}

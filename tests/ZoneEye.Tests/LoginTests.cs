@@ -1,0 +1,28 @@
+using EvnoRio.DataAccess;
+using ZoneEye.Module.Repositories;
+using LoginRule = ZoneEye.Module.Utility;
+
+public class LoginTests
+{
+    private const string FactoryPassword = "ZoneEye@Admin1";
+
+    [Fact]
+    public void FactoryPassword_LogsIn_AndFirstPasswordChangeReplacesIt()
+    {
+        TestDb.Create();
+        LoginRule.ConnString = EvnoRio.Utility.ConnectionString; // read once at start in the program
+        var repo = new SettingRepository(DatabaseFactory.CreateDatabaseProvider(EvnoRio.Utility.DatabaseType, EvnoRio.Utility.ConnectionString), EvnoRio.Utility.DatabaseType);
+
+        Assert.False(LoginRule.IsLoginSuccess("wrong-password", out _));
+        Assert.False(LoginRule.IsLoginSuccess("  ", out string blankHash));
+        Assert.Equal("", blankHash);
+        Assert.True(LoginRule.IsLoginSuccess(FactoryPassword, out string factoryHash));
+        Assert.True(repo.IsFactoryDefaultPassword(factoryHash));
+
+        repo.ChangePwdFirstLogin("N3w-Strong!Pass", factoryHash);
+
+        Assert.False(LoginRule.IsLoginSuccess(FactoryPassword, out _));
+        Assert.True(LoginRule.IsLoginSuccess("N3w-Strong!Pass", out string newHash));
+        Assert.False(repo.IsFactoryDefaultPassword(newHash));
+    }
+}
