@@ -122,6 +122,8 @@ public partial class Utility
     /// <summary>註冊時寫入 Setting.ProductSN 的產品序號；尚未註冊為 null。</summary>
     public static string? GetProductSN()
     {
+        // A missing SQLite file is not created here: the template database is copied in on first run.
+        if (DatabaseType != "MSSQL" && !File.Exists(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(ConnectionString).DataSource)) return null;
         using var conn = DatabaseFactory.CreateDatabaseProvider(DatabaseType, ConnectionString).GetConnection();
         return conn.QueryFirstOrDefault<string>(DatabaseType == "MSSQL"
             ? "SELECT TOP 1 ProductSN FROM Setting"

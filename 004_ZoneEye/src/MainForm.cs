@@ -85,7 +85,7 @@ public class MainForm : Form
             child = create();
             child.Name = name;
             child.MdiParent = this;
-            child.Dock = DockStyle.Fill; // 無框子視窗填滿主畫面
+            child.WindowState = FormWindowState.Maximized;
             child.Show();
         }
         child.Activate();
