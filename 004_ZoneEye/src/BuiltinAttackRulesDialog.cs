@@ -18,10 +18,10 @@ public sealed class BuiltinAttackRulesDialog : Form
         Text = "內建攻擊特徵設定";
         Size = new Size(720, 480);
         StartPosition = FormStartPosition.CenterParent;
-        lv.Columns.Add("編號", 90);
+        lv.Columns.Add("編號", 140);
         lv.Columns.Add("名稱", 260);
         lv.Columns.Add("嚴重度", 70);
-        lv.Columns.Add("說明", 260);
+        lv.Columns.Add("說明", 220);
 
         var btnOk = new Button { Text = "儲存", DialogResult = DialogResult.OK };
         var btnCancel = new Button { Text = "取消", DialogResult = DialogResult.Cancel };

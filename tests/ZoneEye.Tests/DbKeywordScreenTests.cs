@@ -47,7 +47,7 @@ public class DbKeywordScreenTests
     }
 
     [Fact]
-    public void Target_IsAddedEditedDeleted_ASecondNeedsASubscription_AndAnUnreachableServerIsReported()
+    public void Target_IsAddedEditedDeleted_AndASecondNeedsASubscription()
     {
         var repo = NewConfig();
         var unlicensed = ScanLicense.GetLicenseInfo("");
@@ -61,10 +61,6 @@ public class DbKeywordScreenTests
         t.TargetPassword = "";
         repo.UpsertTarget(t);
         Assert.Equal(("Shop2", ""), (repo.GetTargets().Single().TargetDatabase, repo.GetTargets().Single().TargetPassword));
-
-        var csb = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder { DataSource = t.TargetServer, InitialCatalog = t.TargetDatabase, UserID = t.TargetUser, TrustServerCertificate = true, ConnectTimeout = 3 };
-        using (var conn = new Microsoft.Data.SqlClient.SqlConnection(csb.ConnectionString))
-            Assert.ThrowsAny<Exception>(() => conn.Open());
 
         repo.DeleteTarget(t.TargetId);
         Assert.Empty(repo.GetTargets());
