@@ -16,7 +16,7 @@ public class IniConfigReader
         _path = path;
     }
 
-    public string FilePath => _path ?? PathHelper.GetConfigPath();
+    private string FilePath => _path ?? PathHelper.GetConfigPath();
 
     public string GetString(string section, string key, string defaultValue)
     {

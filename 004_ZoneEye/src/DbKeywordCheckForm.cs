@@ -456,11 +456,11 @@ namespace ZoneEye
                 // read-failed text.
                 lblBuiltinAttack.Text = "攻擊特徵檢查：讀取設定失敗（" + ex.Message + "）";
             }
-            UpdateRulePackLabel(packStatus);
+            UpdateRulePackLabel(lblRulePack, packStatus);
         }
 
         /// <summary>攻擊偵測規則更新檔狀態顯示。</summary>
-        private void UpdateRulePackLabel(EvnoRio.DbKeyword.RulePackStatus st)
+        internal static void UpdateRulePackLabel(Label lblRulePack, EvnoRio.DbKeyword.RulePackStatus st)
         {
             // The colour is reset first because each branch sets only the colours it needs, and a
             // value left from an earlier call would otherwise stay.

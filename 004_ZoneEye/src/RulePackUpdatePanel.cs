@@ -26,25 +26,14 @@ public sealed class RulePackUpdatePanel : UserControl
 
     public void RefreshStatus()
     {
-        RulePackStatus st;
+        RulePackStatus st = null;
         try
         {
             st = RulePackStore.LoadCatalog(ScanLicense.GetLicenseInfo(""), new MelnerioRulePackRepository()).Status;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            lblStatus.Text = "規則更新：讀取狀態失敗（" + ex.Message + "）";
-            lblStatus.ForeColor = Color.Firebrick;
-            return;
         }
-        lblStatus.ForeColor = st.State == RulePackState.Active ? Color.DarkGreen
-            : st.State == RulePackState.None ? SystemColors.ControlText : Color.Firebrick;
-        lblStatus.Text = st.State switch
-        {
-            RulePackState.None => "規則更新：未匯入（只使用內建規則；規則更新為訂閱方案功能）",
-            RulePackState.Active => $"規則更新：{st.PackId}（發行 {(st.IssuedAt?.Length >= 10 ? st.IssuedAt.Substring(0, 10) : st.IssuedAt)}，{st.RuleCount} 條）使用中",
-            RulePackState.NotSubscribed => $"規則更新：{st.PackId} 暫停使用（授權非訂閱，只使用內建規則）",
-            _ => "規則更新：" + st.Message,
-        };
+        DbKeywordCheckForm.UpdateRulePackLabel(lblStatus, st);
     }
 }

@@ -52,6 +52,7 @@ namespace ZoneEye
             try
             {
                 GetFolderData();
+                chkOnlyAlert.Checked = EvnoRio.Utility.ConfigReader.GetString("System", "OnlyAlertNoRestore", "true") == "true";
                 LoadBackupPaths();
                 GetIISLogsDataTable();
 

@@ -70,7 +70,7 @@ namespace ZoneEye
         public static List<string> AddScanWindow(IWebLogStore store, WebLogScanWindow w)
         {
             var problems = WebLogSettingValidator.ValidateScanWindow(w);
-            if (problems.Count == 0) w.Id = store.AddScanWindow(w);
+            if (problems.Count == 0) store.AddScanWindow(w);
             return problems;
         }
 

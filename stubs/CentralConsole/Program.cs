@@ -19,7 +19,7 @@ var gate = new object();
 app.Use(async (ctx, next) =>
 {
     string path = ctx.Request.Path.Value ?? "";
-    bool open = path == "/health" || path.Equals("/api/DataReceive/health", StringComparison.OrdinalIgnoreCase);
+    bool open = path.Equals("/api/DataReceive/health", StringComparison.OrdinalIgnoreCase);
     if (!open && ctx.Request.Headers["X-API-Key"] != apiKey)
     {
         ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
@@ -28,7 +28,6 @@ app.Use(async (ctx, next) =>
     await next();
 });
 
-app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
 app.MapGet("/api/DataReceive/health", () => Results.Ok(new { status = "ok" }));
 app.MapGet("/api/DataReceive/auth-check", () => Results.Ok(new { success = true }));
 

@@ -10,7 +10,6 @@ using Org.BouncyCastle.X509;
 public enum DSASignatureFormat
 {
     IeeeP1363FixedFieldConcatenation,
-    Rfc3279DerSequence,
 }
 
 public sealed class ECDsa : IDisposable
@@ -23,11 +22,10 @@ public sealed class ECDsa : IDisposable
     /// <summary>No key yet: import one before use.</summary>
     public static ECDsa Create() => new();
 
-    /// <summary>A fresh key pair on the named curve (only P-256/P-384/P-521 names are known).</summary>
+    /// <summary>A fresh key pair on the named curve (P-256 only).</summary>
     public static ECDsa Create(ECCurve curve)
     {
-        var oid = Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetOid(CurveName(curve))
-            ?? throw new CryptographicException("不支援的曲線。");
+        var oid = Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetOid(CurveName(curve));
         var gen = new ECKeyPairGenerator();
         gen.Init(new ECKeyGenerationParameters(oid, new SecureRandom()));
         var pair = gen.GenerateKeyPair();
@@ -37,8 +35,6 @@ public sealed class ECDsa : IDisposable
     private static string CurveName(ECCurve curve) => (curve.Oid?.Value ?? curve.Oid?.FriendlyName) switch
     {
         "1.2.840.10045.3.1.7" or "nistP256" or "ECDSA_P256" => "P-256",
-        "1.3.132.0.34" or "nistP384" or "ECDSA_P384" => "P-384",
-        "1.3.132.0.35" or "nistP521" or "ECDSA_P521" => "P-521",
         _ => throw new CryptographicException("不支援的曲線。"),
     };
 
@@ -81,16 +77,10 @@ public sealed class ECDsa : IDisposable
 
     private ECPublicKeyParameters Public => _public ?? throw new CryptographicException("沒有金鑰。");
 
-    private static ISigner Signer(HashAlgorithmName hash, DSASignatureFormat format)
-    {
-        string h = hash.Name switch
-        {
-            "SHA256" => "SHA-256", "SHA384" => "SHA-384", "SHA512" => "SHA-512",
-            _ => throw new CryptographicException("不支援的雜湊演算法。"),
-        };
-        return SignerUtilities.GetSigner(format == DSASignatureFormat.IeeeP1363FixedFieldConcatenation
-            ? h + "withPLAIN-ECDSA" : h + "withECDSA");
-    }
+    /// <summary>SHA-256 with the signature as fixed-size r‖s (the only format callers use).</summary>
+    private static ISigner Signer(HashAlgorithmName hash, DSASignatureFormat format) =>
+        hash == HashAlgorithmName.SHA256 ? SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA")
+            : throw new CryptographicException("不支援的雜湊演算法。");
 
     public void Dispose() { _private = null; _public = null; }
 }

@@ -10,15 +10,9 @@ public sealed class IncrementalHash : IDisposable
 
     private IncrementalHash(IDigest digest) => _digest = digest;
 
-    public static IncrementalHash CreateHash(HashAlgorithmName hashAlgorithm) => new(hashAlgorithm.Name switch
-    {
-        "SHA256" => DigestUtilities.GetDigest("SHA-256"),
-        "SHA384" => DigestUtilities.GetDigest("SHA-384"),
-        "SHA512" => DigestUtilities.GetDigest("SHA-512"),
-        "SHA1" => DigestUtilities.GetDigest("SHA-1"),
-        "MD5" => DigestUtilities.GetDigest("MD5"),
-        _ => throw new CryptographicException("不支援的雜湊演算法。"),
-    });
+    public static IncrementalHash CreateHash(HashAlgorithmName hashAlgorithm) =>
+        hashAlgorithm == HashAlgorithmName.SHA256 ? new(DigestUtilities.GetDigest("SHA-256"))
+            : throw new CryptographicException("不支援的雜湊演算法。");
 
     public void AppendData(byte[] data, int offset, int count) => _digest.BlockUpdate(data, offset, count);
 

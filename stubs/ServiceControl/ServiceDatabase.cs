@@ -19,7 +19,7 @@ public static class ServiceDatabase
 {
     private static readonly object Gate = new();
 
-    public static string StatePath => Environment.GetEnvironmentVariable("SERVICECONTROL_STATE") is { Length: > 0 } p ? p
+    private static string StatePath => Environment.GetEnvironmentVariable("SERVICECONTROL_STATE") is { Length: > 0 } p ? p
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ServiceControl", "services.tsv");
 
     /// <summary>Service names are case-insensitive, as on Windows.</summary>

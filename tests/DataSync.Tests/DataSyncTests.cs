@@ -57,13 +57,15 @@ public class DataSyncTests
     // Rows the cycle must send (an action still running waits until it has finished).
     static int Count(string table) { using var db = Db(); return db.ExecuteScalar<int>($"SELECT COUNT(*) FROM {table}" + (table == "ActionLog" ? " WHERE Result <> 'Running'" : "")); }
 
-    static async Task RunCycle(ListLogger log = null)
+    static readonly LicenseInfo Subscription = new() { IsValid = true, IsPerpetual = false };
+
+    static async Task RunCycle(ListLogger log = null, LicenseInfo license = null)
     {
         var services = new ServiceCollection();
         services.AddLogging(b => { if (log != null) b.AddProvider(log); });
         Program.AddSyncServices(services);
         using var sp = services.BuildServiceProvider();
-        await new DataSyncWorker(sp.GetRequiredService<IServiceScopeFactory>(), sp.GetRequiredService<ILogger<DataSyncWorker>>()).RunCycleAsync();
+        await new DataSyncWorker(sp.GetRequiredService<IServiceScopeFactory>(), sp.GetRequiredService<ILogger<DataSyncWorker>>()).RunCycleAsync(license ?? Subscription);
     }
 
     [Fact]
@@ -142,12 +144,13 @@ public class DataSyncTests
     }
 
     [Fact]
-    public async Task SyncDisabled_SendsNothing()
+    public async Task SyncDisabledOrUnlicensed_SendsNothing()
     {
         using var console = new FakeConsole(Key);
         Prepare(console, enabled: false);
-
         await RunCycle();
+        Prepare(console);
+        await RunCycle(license: new LicenseInfo { IsValid = true, IsPerpetual = true });
 
         Assert.Empty(console.Requests);
     }

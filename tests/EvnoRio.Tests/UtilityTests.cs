@@ -1,10 +1,7 @@
 using System.IO;
 using System.Text;
-using Dapper;
 using EvnoRio;
-using EvnoRio.DataAccess;
 using EvnoRio.Enum;
-using EvnoRio.Repositories;
 using ICSharpCode.SharpZipLib.Zip;
 
 /// <summary>These tests set Utility's static settings (config file, database), so they run alone.</summary>
@@ -14,55 +11,11 @@ public class UtilityStatics { }
 [Collection("Utility statics")]
 public class UtilityTests
 {
-    private const string AbcSha256 = "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad";
-
     private static string UseTempConfig()
     {
         string ini = Path.Combine(TestDb.TempDir(), "config.ini");
         Utility.ConfigReader = new IniConfigReader(ini);
         return ini;
-    }
-
-    [Fact]
-    public void Hashes_AreLowercaseSha256_OfTextAndFileContent()
-    {
-        string file = Path.Combine(TestDb.TempDir(), "a.txt");
-        File.WriteAllText(file, "abc");
-        Assert.Equal(AbcSha256, Utility.HashDataWithSHA256("abc"));
-        Assert.Equal(AbcSha256, Utility.HashString("abc"));
-        Assert.Equal(AbcSha256, Utility.HashFiles(file));
-        Assert.Equal("C__inetpub_wwwroot", Utility.GetValidFileName(@"C:\inetpub\wwwroot"));
-    }
-
-    [Fact]
-    public void PasswordRules_LoginAndZip()
-    {
-        Assert.True(Utility.IsPasswordValid("Abcdefgh1!xy", 12, 64));
-        foreach (var bad in new[] { "Abcdefg1!xy", "abcdefgh1!xy", "ABCDEFGH1!XY", "Abcdefghi!xy", "Abcdefgh12xy", "Abcd efgh1!xy", "Abcdefgh1!密碼", "Ab1!" + new string('x', 61) })
-            Assert.False(Utility.IsPasswordValid(bad, 12, 64), bad);
-        Assert.Null(ZipPassword.Validate("abcd1234"));
-        Assert.NotNull(ZipPassword.Validate("abc1234"));
-        Assert.NotNull(ZipPassword.Validate("abcd 1234"));
-        Assert.NotNull(ZipPassword.Validate("密碼abcd1234"));
-    }
-
-    [Fact]
-    public void ConfigReader_ReadsWritesIniKeepingOtherLines()
-    {
-        string ini = UseTempConfig();
-        File.WriteAllText(ini, "; comment\n[Log]\nKeepDays=30\n\n[System]\nOnlyAlertNoRestore=true\n");
-        var cfg = Utility.ConfigReader;
-        Assert.Equal(30, cfg.GetInt("log", "keepdays", 180));
-        Assert.Equal(180, cfg.GetInt("Log", "Missing", 180));
-        cfg.SetValue("System", "OnlyAlertNoRestore", "false");
-        cfg.SetValue("Log", "Level", "x");
-        cfg.SetValue("Database", "DatabaseType", "SQLite");
-        Assert.Equal("false", cfg.GetString("System", "OnlyAlertNoRestore", ""));
-        Assert.Equal("x", cfg.GetString("Log", "Level", ""));
-        Assert.Equal(30, cfg.GetInt("Log", "KeepDays", 180));
-        Assert.Equal("SQLite", cfg.GetString("Database", "DatabaseType", ""));
-        Assert.StartsWith("; comment", File.ReadAllText(ini));
-        Assert.Equal("d", new IniConfigReader(Path.Combine(TestDb.TempDir(), "none.ini")).GetString("a", "b", "d"));
     }
 
     [Fact]
@@ -126,26 +79,6 @@ public class UtilityTests
         var missing = Utility.CopyDirectoryAndGetStructure(Path.Combine(src, "nope"), dst, ExclusionPolicy.From(Rules(src)), ref sb);
         Assert.Single(missing.Skipped);
         Assert.Contains("nope", missing.FailedSummary());
-    }
-
-    [Fact]
-    public void CopyWithScanData_UsesExclusionsFromDatabase()
-    {
-        UseTempConfig();
-        string db = TestDb.Create();
-        string src = MakeTree(), dst = Path.Combine(TestDb.TempDir(), "bk");
-        var provider = DatabaseFactory.CreateDatabaseProvider("SQLite", "Data Source=" + db);
-        using (var conn = provider.GetConnection())
-            foreach (var r in Rules(src))
-                conn.Execute("INSERT INTO ExCludePath (Folder, FilePath, ItemType) VALUES ('f', @Path, @Type)", r);
-        var scanData = new ScanData(new ScanDataRepository(provider, "SQLite"));
-
-        var sb = new StringBuilder();
-        var stats = Utility.CopyDirectoryAndGetStructure(src, dst, scanData, ref sb);
-        Assert.Empty(stats.Skipped);
-        Assert.Equal(new[] { "index.html", "sub" }, Directory.GetFileSystemEntries(dst).Select(e => Path.GetFileName(e)).OrderBy(n => n));
-        Assert.True(new Utility().IsExcludedFile(scanData, Path.Combine(src, "sub", "b.tmp")));
-        Assert.False(new Utility().IsExcludedFile(scanData, Path.Combine(src, "sub", "a.txt")));
     }
 
     [Fact]

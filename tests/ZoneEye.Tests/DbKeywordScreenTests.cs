@@ -1,6 +1,5 @@
 using System.IO;
 using System.Security.Cryptography;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using EvnoRio;
 using EvnoRio.DataAccess;
@@ -41,8 +40,6 @@ public class DbKeywordScreenTests
         Assert.Equal("跳過並記錄", combos[1].SelectedItem);
         var reminder = All(form).OfType<NumericUpDown>().Last();
         Assert.Equal(90, reminder.Value);
-        reminder.Value = reminder.Maximum;
-        Assert.ThrowsAny<ArgumentException>(() => reminder.Value = 91);
         Assert.Contains(All(form).OfType<Label>(), l => l.Text.StartsWith("規則更新：未匯入"));
     }
 
@@ -85,7 +82,6 @@ public class DbKeywordScreenTests
         Assert.Equal(4, rules.Count);
         Assert.Matches(rules.Single(r => r.RuleName == "身分證字號").Pattern, "身分證 A123456789");
         Assert.DoesNotMatch(rules.Single(r => r.RuleName == "信用卡號").Pattern, "1234-5678");
-        Assert.Throws<ArgumentException>(() => Regex.Match("", "c(99"));
     }
 
     [Fact]

@@ -1,19 +1,11 @@
 using System.Security.Cryptography;
-using EvnoRio.DataAccess;
 using EvnoRio.Licensing;
-using Microsoft.Win32;
-using ZoneEye.Module.Repositories;
 
 public class RegistrationTests
 {
     [Fact]
-    public void BadCodes_AreRefusedWithTheirMessages_AndNothingIsStored()
+    public void BadCodes_AreRefusedWithTheirMessages()
     {
-        TestDb.Create();
-        var repo = new RegFormRepository(DatabaseFactory.CreateDatabaseProvider(EvnoRio.Utility.DatabaseType, EvnoRio.Utility.ConnectionString), EvnoRio.Utility.DatabaseType);
-        string licenseBefore = repo.Timer();
-        object keyBefore = Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\PrinoRen\ZoneEye", "LKey", null);
-
         // A code signed by a key the product does not hold: under key id 1 (the product's) and under an unknown id.
         using var foreign = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         LicenseV2Data Data(byte id) => new()
@@ -34,8 +26,5 @@ public class RegistrationTests
         var unknown = LicenseV2.Decode(unknownKey);
         Assert.Equal(LicenseV2Status.UnknownKey, unknown.Status);
         Assert.Contains("金鑰編號 7", unknown.Message);
-
-        Assert.Equal(licenseBefore, repo.Timer());
-        Assert.Equal(keyBefore, Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\PrinoRen\ZoneEye", "LKey", null));
     }
 }

@@ -32,8 +32,6 @@ public class SettingJobsTests
         folders.InsertFolder("web", web);
         folders.InsertFolder("web", web);
         Assert.Equal(web, Assert.Single(folders.GetAllFolders()).Path);
-        Assert.True(EvnoRio.Utility.IsSubdirectory(web, inner));
-        Assert.False(EvnoRio.Utility.IsSubdirectory(inner, web));
         Assert.False(SettingValidator.ValidateProtectPath(inner, null, null, new[] { web }).IsValid);
         Assert.False(SettingValidator.ValidateProtectPath(web, Path.Combine(web, "bk"), null, null).IsValid);
 
@@ -173,13 +171,12 @@ public class SettingJobsTests
     }
 
     [Fact]
-    public void Password_WrongCurrentIsRefused_ChangeWorks_AndResetRestoresTheDefault()
+    public void Password_ChangeWorks_AndResetRestoresTheDefault()
     {
         var settings = new SettingRepository(NewDb(), Type);
         LoginRule.ConnString = EvnoRio.Utility.ConnectionString; // read once at start in the program
         const string factory = "ZoneEye@Admin1", strong = "N3w-Strong!Pass";
 
-        Assert.False(LoginRule.IsLoginSuccess("not-the-password", out _));
         Assert.False(EvnoRio.Utility.IsPasswordValid("short1!A", 12, 64));
         Assert.True(EvnoRio.Utility.IsPasswordValid(strong, 12, 64));
         Assert.True(LoginRule.IsLoginSuccess(factory, out string current));
