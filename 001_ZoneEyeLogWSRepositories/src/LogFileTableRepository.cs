@@ -78,7 +78,7 @@ namespace ZoneEyeLogWS.Repositories
         public class LogFileTable
         {
             public string Folder { get; set; }
-            public string Path { get; set; }
+            public string FilePath { get; set; }
         }
     }
 }

@@ -30,14 +30,13 @@ namespace ZoneEyeLogWS.Repositories
         public void InsertEventLog(string source, int eventNo, string content, DateTime createDate)
         {
             using IDbConnection conn = _dbProvider.GetConnection();
-            // Only the exact, case-sensitive type "MSSQL" gets GETDATE(); any other type uses
-            // CURRENT_TIMESTAMP, so CreateDate always comes from the database server's clock.
+            // CreateDate is the given local time, as in the other logs.
             var sql = _databaseType == "MSSQL"
-                ? "INSERT INTO WindowsEventLog(Source, EventNo, Content, CreateDate) VALUES(@Source, @EventNo, @Content, GETDATE());"
-                : "INSERT INTO WindowsEventLog(Source, EventNo, Content, CreateDate) VALUES(@Source, @EventNo, @Content, CURRENT_TIMESTAMP);";
+                ? "INSERT INTO WindowsEventLog(Source, EventNo, Content, CreateDate) VALUES(@Source, @EventNo, @Content, @CreateDate);"
+                : "INSERT INTO WindowsEventLog(Source, EventNo, Content, CreateDate) VALUES(@Source, @EventNo, @Content, @CreateDate);";
             // Dapper matches each anonymous property to the same-named @ parameter, so renaming
             // either side breaks the insert.
-            conn.Execute(sql, new { Source = source, EventNo = eventNo, Content = content });
+            conn.Execute(sql, new { Source = source, EventNo = eventNo, Content = content, CreateDate = createDate });
         }
     }
 }

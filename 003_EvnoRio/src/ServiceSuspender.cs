@@ -1,3 +1,4 @@
+using System.ServiceProcess;
 using EvnoRio;
 using TimeoutException = System.ServiceProcess.TimeoutException;
 

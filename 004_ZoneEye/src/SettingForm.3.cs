@@ -1178,6 +1178,7 @@ namespace ZoneEye
             button2.TabIndex = 9;
             button2.Text = "刪除";
             button2.UseVisualStyleBackColor = true;
+            button2.Click += new EventHandler(button2_Click);
             // 
             // groupBox4
             // 

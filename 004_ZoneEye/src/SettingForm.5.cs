@@ -52,7 +52,9 @@ namespace ZoneEye
             try
             {
                 GetFolderData();
+                chkOnlyAlert.CheckedChanged -= chkOnlyAlert_CheckedChanged;
                 chkOnlyAlert.Checked = EvnoRio.Utility.ConfigReader.GetString("System", "OnlyAlertNoRestore", "true") == "true";
+                chkOnlyAlert.CheckedChanged += chkOnlyAlert_CheckedChanged;
                 LoadBackupPaths();
                 GetIISLogsDataTable();
 
@@ -271,12 +273,12 @@ namespace ZoneEye
                 ProtectionPathTxt.Text = "";
                 GetFolderData();
                 Utility.RestartServices();
+                MessageBox.Show("新增防護資料夾後，請務必重新產生數位指紋，以確保系統比對正確！");
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
             }
-            MessageBox.Show("新增防護資料夾後，請務必重新產生數位指紋，以確保系統比對正確！");
         }
 
         private void button5_Click(object sender, EventArgs e)
@@ -298,6 +300,8 @@ namespace ZoneEye
                 _folderRepo.DeleteFolder(folder, path);
                 EvnoRio.Utility.WriteLog(EventCode.ProtectPathRemoved, "【刪除防護資料夾】：" + path);
                 GetFolderData();
+                LV2.Items.Clear();
+                LV3.Items.Clear();
                 LV4.Items.Clear();
                 Utility.RestartServices();
             }

@@ -116,6 +116,32 @@ namespace ZoneEye
                 MessageBox.Show("請先選擇資料夾", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
+
+        private void button2_Click(object sender, EventArgs e)
+        {
+            if (IISLogFolderLV.SelectedIndices.Count > 0)
+            {
+                var check = MessageBox.Show("確定刪除", "資訊", MessageBoxButtons.YesNo);
+                if (check.Equals(DialogResult.Yes))
+                {
+                    try
+                    {
+                        var parameters = new DynamicParameters();
+                        parameters.Add("Path", IISLogFolderLV.Items[IISLogFolderLV.SelectedIndices[0]].SubItems[2].Text);
+                        _settingRepo.IISLogsPathDelete(parameters);
+                        GetIISLogsDataTable();
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message);
+                    }
+                }
+            }
+            else
+            {
+                MessageBox.Show("請選擇要刪除的資料夾", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
         private bool CheckListViewDuplicate(ListView CheckListView, int ColumnIndex, string ComparerPath)
         {
             bool result = false;

@@ -16,7 +16,6 @@ using EvnoRio.Repositories;
 using Microsoft.VisualBasic.Devices;
 using ZoneEye.Module;
 using ZoneEye.Module.Repositories;
-using Microsoft.Win32;
 using static ZoneEye.Module.Repositories.LogRepository;
 using Setting = ZoneEye.Module.Repositories.Setting;
 
@@ -161,47 +160,21 @@ namespace ZoneEye
 
         private void GetLience()
         {
-            // 機碼不存在時為 null（Mono 的 Registry.GetValue 此時回傳預設值，故改由 OpenSubKey 讀取）
-            string strValue = (string)Registry.LocalMachine.OpenSubKey(@"Software\PrinoRen\ZoneEye")?.GetValue("LKey", "查無授權資料，請洽悅鼎軟體。");
+            var license = ScanLicense.GetLicenseInfo("");
+            isLicensed = license.IsValid;
 
-            if (strValue != null)
+            if (isLicensed)
             {
-                EvnoRio.LicenseKeyGenerator licenseKeyGenerator = new EvnoRio.LicenseKeyGenerator();
-
-                string GetLi = $"{licenseKeyGenerator.AES_Decrypt(strValue, "AES_KEY_PLACEHOLDER", "AES_IV_PLACEHOLDER")}";
-                string[] licenseArray = GetLi.Split("#");
-
-
-                scanData = new EvnoRio.ScanData(EvnoRio.Utility.ConnectionString);
-
-
-                var license = _settingRepo.GetLience(licenseArray[0]);
-
-                if (license != null)
-                {
-                    LicenseInfo.Text = license.ProductSN + "，到期日：" + licenseArray[1];
-
-                    DateTime checkExpDate;
-                    if (DateTime.TryParseExact(licenseArray[1], "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out checkExpDate) && checkExpDate >= DateTime.Today)
-                    {
-                        isLicensed = true;
-                    }
-                    else
-                    {
-                        LicenseInfo.Text += "【授權已失效！】";
-                        LicenseInfo.ForeColor = Color.Red;
-                    }
-                }
-                else
-                {
-                    LicenseInfo.Text = "無授權資料";
-                }
+                LicenseInfo.Text = license.ProductSN + "，到期日：" + (license.IsPerpetual ? "不到期" : license.ExpireDate.ToString("yyyy-MM-dd"));
             }
             else
             {
-                LicenseInfo.Text = "無授權資料";
+                LicenseInfo.Text = string.IsNullOrEmpty(license.ErrorMessage) ? "無授權資料" : license.ErrorMessage;
+                if (license.IsExpired)
+                {
+                    LicenseInfo.ForeColor = Color.Red;
+                }
             }
-
         }
 
         private bool isNoLicenseThenMsg()

@@ -3,10 +3,27 @@ using Microsoft.Data.Sqlite;
 
 /// <summary>
 /// Test helper: a fresh SQLite database built from the shipped schema (Data/schema.sql), with
-/// EvnoRio.Utility pointed at it, so each test works on its own file as the programs do on HashFile.db3.
+/// EvnoRio.Utility pointed at it and at a config.ini of its own, so each test works on its own files as the programs
+/// do on HashFile.db3 and config.ini. Everything is made in one temporary folder, removed when the test run ends.
 /// </summary>
 public static class TestDb
 {
+    private static readonly string Root = MakeRoot();
+
+    private static string MakeRoot()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "ze-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        EventHandler remove = (s, e) =>
+        {
+            SqliteConnection.ClearAllPools();
+            try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        };
+        AppDomain.CurrentDomain.DomainUnload += remove;
+        AppDomain.CurrentDomain.ProcessExit += remove;
+        return root;
+    }
+
     public static string RepoRoot
     {
         get
@@ -17,10 +34,10 @@ public static class TestDb
         }
     }
 
-    /// <summary>Creates a database from the schema and points EvnoRio.Utility at it; returns its path.</summary>
+    /// <summary>Creates a database from the schema and points EvnoRio.Utility at it and at an empty config.ini; returns its path.</summary>
     public static string Create()
     {
-        string path = Path.Combine(Path.GetTempPath(), "ze-test-" + Guid.NewGuid().ToString("N") + ".db3");
+        string path = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".db3");
         string cs = "Data Source=" + path;
         using (var conn = new SqliteConnection(cs))
         {
@@ -32,13 +49,14 @@ public static class TestDb
         SqliteConnection.ClearAllPools();
         EvnoRio.Utility.DatabaseType = "SQLite";
         EvnoRio.Utility.ConnectionString = cs;
+        EvnoRio.Utility.ConfigReader = new EvnoRio.IniConfigReader(Path.ChangeExtension(path, ".ini"));
         return path;
     }
 
     /// <summary>A new empty temporary folder.</summary>
     public static string TempDir()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "ze-test-" + Guid.NewGuid().ToString("N"));
+        string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
     }

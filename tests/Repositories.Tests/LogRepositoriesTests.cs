@@ -16,6 +16,13 @@ using ScanWS = ZoneEyeScanWS.Repositories;
 /// <summary>Each log writer of the absent services (001, 006) lands a row that the product's readers show.</summary>
 public class LogRepositoriesTests
 {
+    // The product works in local time: these tests run in a zone whose day differs from UTC's at this hour.
+    static LogRepositoriesTests()
+    {
+        Environment.SetEnvironmentVariable("TZ", DateTime.UtcNow.Hour >= 10 ? "Etc/GMT-14" : "Etc/GMT+12");
+        TimeZoneInfo.ClearCachedData();
+    }
+
     static IDatabaseProvider Db() => DatabaseFactory.CreateDatabaseProvider("SQLite", EvnoRio.Utility.ConnectionString);
     static LogRepository Reader() => new LogRepository(Db(), "SQLite");
 
@@ -50,8 +57,7 @@ public class LogRepositoriesTests
     public void CompareLogRowShowsInTodaysAnomalies()
     {
         TestDb.Create();
-        // GetRealCompareLogs compares with SQLite's date('now'), which is UTC.
-        new LogWS.CompareLogRepository().InsertCompareLog("Site", "/srv/site/a.aspx", "a.aspx", "Modified", DateTime.UtcNow, SysLogType.即時監控有異動);
+        new LogWS.CompareLogRepository().InsertCompareLog("Site", "/srv/site/a.aspx", "a.aspx", "Modified", DateTime.Now, SysLogType.即時監控有異動);
         Assert.Equal("a.aspx", Reader().GetRealCompareLogs().Single().FileName);
     }
 
@@ -85,11 +91,12 @@ public class LogRepositoriesTests
     }
 
     [Fact]
-    public void WindowsEventLogRowIsReadBack()
+    public void WindowsEventLogRowIsReadBackOnItsDay()
     {
         TestDb.Create();
-        new LogWS.WindowsEventLogRepository().InsertEventLog("Security", 4625, "登入失敗", DateTime.Now);
-        var range = new DynamicParameters(new { startDate = (DateTime?)null, endDate = (DateTime?)null });
+        var day = new DateTime(2026, 5, 11);
+        new LogWS.WindowsEventLogRepository().InsertEventLog("Security", 4625, "登入失敗", day.AddHours(10));
+        var range = new DynamicParameters(new { startDate = day, endDate = day.AddDays(1) });
         Assert.Equal("4625", Reader().GetAllWindowsEventLogs(range).Single().EventNo);
     }
 
@@ -99,7 +106,8 @@ public class LogRepositoriesTests
         TestDb.Create();
         var repo = new LogWS.LogFileTableRepository();
         repo.InsertLogFileTable("W3SVC1", "u_ex1.log", null, "/logs/W3SVC1/u_ex1.log", DateTime.Today, DateTime.Now);
-        Assert.Equal("W3SVC1", repo.GetAllLogFile().Single().Folder);
+        var row = repo.GetAllLogFile().Single();
+        Assert.Equal(("W3SVC1", "/logs/W3SVC1/u_ex1.log"), (row.Folder, row.FilePath));
     }
 
     [Fact]

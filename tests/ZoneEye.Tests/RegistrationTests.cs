@@ -1,20 +1,27 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using EvnoRio.Licensing;
+using Microsoft.Win32;
+using ZoneEye;
 
 public class RegistrationTests
 {
+    // A code signed by a key the product does not hold, under the given key id (1 is the product's).
+    private static string Forged(byte keyId)
+    {
+        using var foreign = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        return LicenseV2.Create(new LicenseV2Data
+        {
+            KeyId = keyId, MajorVersion = 2, ProductSN = "ZE-TEST-01", StartDate = DateTime.Today,
+            MachineHash = LicenseV2.HashMachineCode(MachineCodeV2.GetMachineCode()),
+        }, foreign);
+    }
+
     [Fact]
     public void BadCodes_AreRefusedWithTheirMessages()
     {
-        // A code signed by a key the product does not hold: under key id 1 (the product's) and under an unknown id.
-        using var foreign = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        LicenseV2Data Data(byte id) => new()
-        {
-            KeyId = id, MajorVersion = 2, ProductSN = "ZE-TEST-01", StartDate = DateTime.Today,
-            MachineHash = LicenseV2.HashMachineCode(MachineCodeV2.GetMachineCode()),
-        };
-        string forged = LicenseV2.Create(Data(1), foreign);
-        string unknownKey = LicenseV2.Create(Data(7), foreign);
+        string forged = Forged(1);
+        string unknownKey = Forged(7);
 
         Assert.False(LicenseV2.IsV2Format("ZF-1234-5678"));
         var mistyped = LicenseV2.Decode(forged.Substring(0, 8) + "0" + forged.Substring(9)); // 0 is not a Base32 letter
@@ -26,5 +33,27 @@ public class RegistrationTests
         var unknown = LicenseV2.Decode(unknownKey);
         Assert.Equal(LicenseV2Status.UnknownKey, unknown.Status);
         Assert.Contains("金鑰編號 7", unknown.Message);
+    }
+
+    [Fact]
+    public void Dashboard_WithAnUnverifiableRegisteredCode_LoadsUnlicensed()
+    {
+        TestDb.Create();
+        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+        using var key = hklm.CreateSubKey(@"SOFTWARE\PrinoRen\ZoneEye");
+        object earlier = key.GetValue("LKey");
+        key.SetValue("LKey", Forged(1)); // where registration stores the code
+        try
+        {
+            using var monitor = new YMonitor();
+            monitor.Show(); // raises Load
+            Assert.False(monitor.IsDisposed); // a Load that throws closes the form
+            Assert.Contains("啟動碼驗證失敗", monitor.Controls["LicenseInfo"].Text);
+            Assert.False((bool)typeof(YMonitor).GetField("isLicensed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor));
+        }
+        finally
+        {
+            if (earlier == null) key.DeleteValue("LKey", false); else key.SetValue("LKey", earlier);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Mail;
 using System.Net.Sockets;
 using Dapper;
 using EvnoRio;
@@ -75,16 +76,23 @@ public class SettingJobsTests
     }
 
     [Fact]
-    public void IisLogFolder_IsAdded()
+    public void IisLogFolder_IsAddedAndDeleted()
     {
         var settings = new SettingRepository(NewDb(), Type);
-        var p = new DynamicParameters();
-        p.Add("Folder", "W3SVC1");
-        p.Add("Path", "/srv/logs/W3SVC1");
-        p.Add("CreateDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-        settings.IISLogsPathAdd(p);
+        foreach (var folder in new[] { "W3SVC1", "W3SVC2" })
+        {
+            var p = new DynamicParameters();
+            p.Add("Folder", folder);
+            p.Add("Path", "/srv/logs/" + folder);
+            p.Add("CreateDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            settings.IISLogsPathAdd(p);
+        }
+
+        var delete = new DynamicParameters();
+        delete.Add("Path", "/srv/logs/W3SVC1");
+        settings.IISLogsPathDelete(delete);
         var row = Assert.Single(settings.GetAllLogFolderTable());
-        Assert.Equal(("W3SVC1", "/srv/logs/W3SVC1"), (row.Folder, row.Path));
+        Assert.Equal(("W3SVC2", "/srv/logs/W3SVC2"), (row.Folder, row.Path));
     }
 
     [Fact]
@@ -149,7 +157,8 @@ public class SettingJobsTests
         var mail = new MailServer();
         Assert.Equal(("ZoneEye", "zoneeye@example.test", "127.0.0.1", port, false),
             (mail.SenderName, mail.SenderMail, mail.SMTPHost, mail.Port, mail.EnableSsl));
-        Assert.ThrowsAny<Exception>(() => new EvnoRio.Utility().MailTo(mail, "admin@example.test", "測試信件", "測試OK"));
+        var ex = Assert.Throws<SmtpException>(() => new EvnoRio.Utility().MailTo(mail, "admin@example.test", "測試信件", "測試OK"));
+        Assert.Equal(SocketError.ConnectionRefused, Assert.IsType<SocketException>(ex.GetBaseException()).SocketErrorCode);
     }
 
     [Fact]
@@ -167,7 +176,9 @@ public class SettingJobsTests
         Assert.Equal(("http://127.0.0.1:5099", "key-123", 7), (loaded.ApiUrl, loaded.ApiKey, loaded.IntervalMinutes));
         Assert.True(sync.IsSyncEnabled());
         using var conn = db.GetConnection();
-        Assert.NotEqual("key-123", conn.QueryFirst<string>("SELECT ApiKey FROM SyncSetting"));
+        string stored = conn.QueryFirst<string>("SELECT ApiKey FROM SyncSetting");
+        Assert.NotEqual("key-123", stored);
+        Assert.Equal("key-123", EvnoRio.Utility.AES_Decrypt(stored));
     }
 
     [Fact]

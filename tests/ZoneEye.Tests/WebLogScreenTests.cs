@@ -40,12 +40,12 @@ public class WebLogScreenTests
         Assert.Empty(WebLogCheckForm.AddScanWindow(repo, new WebLogScanWindow { StartTime = DateTime.Today, EndTime = DateTime.Today.AddHours(8) }));
         Assert.Single(repo.GetScanWindows());
 
-        Assert.Empty(WebLogCheckForm.DiscoverIisLogDirs());
         using var form = new WebLogCheckForm();
         Assert.Contains(All(form).OfType<Label>(), l => l.Text.Contains("未偵測到 IIS"));
         var site = Assert.Single(Rows(form, "紀錄資料夾"));
         Assert.True(site.Selected);
         Assert.Equal(dir, site.SubItems[1].Text);
+        Assert.Equal("紀錄資料夾內沒有 .log 檔：" + dir, site.SubItems[2].Text);
     }
 
     [Fact]

@@ -207,7 +207,7 @@ namespace ZoneEyeUtilService
                 }
 
                 // 5. 計算整體結構 Hash
-                var finalFolderHash = Utility.HashString(folderFileHashString.ToString()[1..]);
+                var finalFolderHash = Utility.HashString(folderFileHashString.ToString().Substring(Math.Min(1, folderFileHashString.Length)));
 
                 // 6. 更新 FolderTable Hash
                 var updateParam = new DynamicParameters();

@@ -95,10 +95,8 @@ namespace ZoneEye.Module.Repositories
         {
             using (IDbConnection db = _dbProvider.GetConnection())
             {
-                // Returns only today's rows. SQL Server uses its own clock, while date('now') on
-                // the local database uses UTC, so near midnight the two can disagree about which
-                // day it is.
-                string strSQL = _databaseType == "MSSQL" ? "SELECT * FROM CompareLog WHERE CAST(CreateDate AS DATE) = CAST(GETDATE() AS DATE) ORDER BY CreateDate DESC" : "SELECT * FROM CompareLog WHERE date(CreateDate) = date('now') ORDER BY CreateDate DESC";
+                // Returns only today's rows (local day, as CreateDate is stored in local time).
+                string strSQL = _databaseType == "MSSQL" ? "SELECT * FROM CompareLog WHERE CAST(CreateDate AS DATE) = CAST(GETDATE() AS DATE) ORDER BY CreateDate DESC" : "SELECT * FROM CompareLog WHERE date(CreateDate) = date('now', 'localtime') ORDER BY CreateDate DESC";
                 return db.Query<CompareLog>(strSQL);
             }
         }

@@ -295,6 +295,19 @@ namespace ZoneEye.Module.Repositories
             }
         }
 
+        public void IISLogsPathDelete(DynamicParameters param)
+        {
+            using (IDbConnection conn = _dbProvider.GetConnection())
+            {
+                string sql = _databaseType == "MSSQL"
+                    ? "DELETE FROM LogFolderTable WHERE Path=@Path"
+                    : "DELETE FROM LogFolderTable WHERE Path=@Path";
+
+                if (conn.Execute(sql, param) > 0)
+                    EvnoRio.ActionLogger.WriteConfigChange("IISLogFolder", Pv(param, "Path"), "", "刪除 IIS 紀錄資料夾");
+            }
+        }
+
         public IEnumerable<DiskTable> GetAllDiskTables()
         {
             using (IDbConnection conn = _dbProvider.GetConnection())
