@@ -28,7 +28,6 @@ namespace ZoneEye
         private CircularProgressBar.CircularProgressBar cpuProgressBar;
         private CircularProgressBar.CircularProgressBar memoryProgressBar;
         private readonly LogRepository _logRepo;
-        private readonly SettingRepository _settingRepo;
         private readonly IDatabaseProvider _dbProvider;
         static SqlConnection m_dbConnection;
         System.Threading.Timer timer;
@@ -48,7 +47,6 @@ namespace ZoneEye
 
             _dbProvider = DatabaseFactory.CreateDatabaseProvider(database, connectionString);
             _logRepo = new LogRepository(_dbProvider, EvnoRio.Utility.DatabaseType);
-            _settingRepo = new SettingRepository(_dbProvider, EvnoRio.Utility.DatabaseType);
 
 
 
