@@ -205,10 +205,11 @@ namespace EvnoRio.Repositories
                     JOIN ActionLog p ON p.BatchId = m.BatchId
                    WHERE m.Service = @service AND m.Action = 'MailResourceAlert' AND m.Result = 'OK'
                      AND p.Action = 'ResourceFastPoll' AND p.Target = @target";
-                // Read as a string because SQLite keeps DATETIME as text; parsing covers both
-                // providers, and null or unparsable text yields null.
-                string last = connection.ExecuteScalar<string>(query, new { service, target });
-                return DateTime.TryParse(last, out var t) ? t : (DateTime?)null;
+                // SQL Server returns a date value, which is used as is; SQLite keeps DATETIME as
+                // text, which is parsed, and null or unparsable text yields null.
+                object last = connection.ExecuteScalar<object>(query, new { service, target });
+                if (last is DateTime d) return d;
+                return DateTime.TryParse(last as string, out var t) ? t : (DateTime?)null;
             }
         }
 
