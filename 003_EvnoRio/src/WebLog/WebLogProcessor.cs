@@ -147,7 +147,7 @@ public static class WebLogProcessor
                     r.Issues.Add(Issue(src, f.Name, f.FullName, WebLogIssueKind.Replaced,
                         $"建立時間由 {fs.CreationUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss} 變為 " +
                         $"{f.CreationTimeUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss}（原檔被刪除後重建）"));
-                fs = new WebLogFileState { Name = f.Name, CreationUtc = f.CreationTimeUtc, Offset = f.Length };
+                fs = new WebLogFileState { Name = f.Name, CreationUtc = f.CreationTimeUtc, Offset = 0 };
                 st.Files[f.Name] = fs;
             }
 
