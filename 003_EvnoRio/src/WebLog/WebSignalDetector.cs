@@ -147,8 +147,8 @@ public sealed class WebSignalDetector
     {
         Observed++;
         var ip = e.ClientIp;
-        // Only the first address in the forwarded chain is used as the client.
-        if (_o.UseForwardedFor && e.ForwardedFor.Length > 0) ip = e.ForwardedFor.Split(',')[0].Trim();
+        // Only the last address in the forwarded chain, the one added by the nearest proxy, is used as the client.
+        if (_o.UseForwardedFor && e.ForwardedFor.Length > 0) ip = e.ForwardedFor.Split(',')[^1].Trim();
         // Lines with no client address keep no state at all, though they still count in Observed.
         if (ip.Length == 0) return;
         if (IsWhitelisted(ip)) { Whitelisted++; return; }
