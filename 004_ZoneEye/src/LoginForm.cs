@@ -89,14 +89,11 @@ namespace ZoneEye {
                     DialogResult = DialogResult.OK;
 
                     if (_isShowLoading) {
-                        // The loading form runs its own modal loop on a thread-pool thread;
-                        // _loadingForm stays null until that thread sets it, so GetLoadingForm can
-                        // return null right after login.
-                        _ = Task.Run(() =>
-                        {
-                            _loadingForm = new LoadingForm();
-                            _loadingForm.ShowDialog();
-                        });
+                        // The loading form is created on the UI thread and shown modelessly, so
+                        // GetLoadingForm returns it right after login and the caller can close or
+                        // update it from the same thread.
+                        _loadingForm = new LoadingForm();
+                        _loadingForm.Show();
                     }
                 } else {
                     EvnoRio.Utility.WriteLog(EventCode.LoginFailPassword, "【登入失敗】");
