@@ -73,8 +73,8 @@ public static class ServiceRegistrar
                     }
 
                     // sc.exe 的 binPath= / start= 後面要空一格再接值
-                    // （例如「binPath= "C:\...\x.exe"」），整段包成一個 ProcessStartInfo 參數。
-                    int? code = RunSc($"create {name} binPath= \"{exePath}\" start= auto");
+                    // （例如「binPath= "\"C:\...\x.exe\""」，內層引號讓含空白的路徑整段成為執行檔路徑），整段包成一個 ProcessStartInfo 參數。
+                    int? code = RunSc($"create {name} binPath= \"\\\"{exePath}\\\"\" start= auto");
                     // The counter includes the 1073 case, so it reports names that are now
                     // registered, not strictly new creations.
                     if (code == 0 || code == ErrorServiceExists)
