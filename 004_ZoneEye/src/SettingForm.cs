@@ -291,10 +291,8 @@ namespace ZoneEye
 
         private void CreateServiceBtn_Click(object sender, EventArgs e)
         {
-            string startupPath = AppDomain.CurrentDomain.BaseDirectory + "\\..\\";
-            Process.Start("C:\\Windows\\system32\\sc.exe", "create ZoneEye binPath=\"D:\\Visual Studio 2017\\ZoneEye\\ZoneEyeScanWS\\bin\\Debug\\net8.0\\win-x86\\ZoneEyeScanWS.exe\"");
-            Process.Start("C:\\Windows\\system32\\sc.exe", "create ZoneEyePeriod binPath=\"D:\\Visual Studio 2017\\ZoneEye\\ZoneEyeWService\\bin\\Debug\\net8.0\\win-x86\\ZoneEyeWService.exe\"");
-            Process.Start("C:\\Windows\\system32\\sc.exe", "create ZoneEyeLogs binPath=\"D:\\Visual Studio 2017\\ZoneEye\\ZoneEyeLogWS\\bin\\Debug\\net8.0\\win-x86\\ZoneEyeLogWS.exe\"");
+            // The installed layout and the sc.exe call live in ServiceRegistrar, which registers only the missing services.
+            Module.ServiceRegistrar.EnsureRegistered("建立服務按鈕");
         }
 
         private void ActiveServiceBtn_Click(object sender, EventArgs e)
