@@ -27,6 +27,7 @@ namespace ZoneEye
 
         private CircularProgressBar.CircularProgressBar cpuProgressBar;
         private CircularProgressBar.CircularProgressBar memoryProgressBar;
+        private PerformanceCounter cpuCounter;
         private readonly LogRepository _logRepo;
         private readonly IDatabaseProvider _dbProvider;
         static SqlConnection m_dbConnection;
@@ -56,7 +57,12 @@ namespace ZoneEye
         }
         void UpdateSystemInfo()
         {
-            var cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+            if (cpuCounter == null)
+            {
+                cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+                cpuCounter.NextValue();
+                Thread.Sleep(1000);
+            }
             var ramCounter =
                 new PerformanceCounter("Memory", "Available MBytes");
 
@@ -223,10 +229,11 @@ namespace ZoneEye
                            ROW_NUMBER() OVER (ORDER BY CreateDate DESC) AS RowNumber
                     FROM SysLog
                     WHERE Folder IN (SELECT Folder FROM FolderTable)
+                      AND (LogType = 1 OR LogType = 200)
                 )
                 SELECT *
                 FROM RecentSysLog
-                WHERE (LogType = 1 OR LogType = 200) AND RowNumber <= 10;
+                WHERE RowNumber <= 10;
                 ";
                     using (IDataReader reader = cmd.ExecuteReader())
                     {
@@ -297,7 +304,7 @@ namespace ZoneEye
 
 
 
-                        ShowCPU();
+                        UpdateSystemInfo();
 
                         // 更新進度條
                         progressBarDiskSpace.Maximum = Convert.ToInt32(totalSpace / 1024 / 1024);
@@ -333,12 +340,12 @@ namespace ZoneEye
 
             serviceCheckTimer = new System.Threading.Timer(e =>
             {
-                basicInfo = new EvnoRio.BasicInfo(new EvnoRio.Repositories.BasicInfoRepository());
-                ProtectFolderDataTable = FolderTable(); // 监控防护对象
-                SysLogDataTable = GetSysLogData(); // 日志记录表
-
                 try
                 {
+                    basicInfo = new EvnoRio.BasicInfo(new EvnoRio.Repositories.BasicInfoRepository());
+                    ProtectFolderDataTable = FolderTable(); // 监控防护对象
+                    SysLogDataTable = GetSysLogData(); // 日志记录表
+
                     ServiceController BelteNorServiceChk = new ServiceController("ZoneEye");
                     ServiceController BelteNorPeriodServiceChk = new ServiceController("ZoneEyePeriod");
 
