@@ -66,9 +66,17 @@ namespace ZoneEyeDataSync.Services
             try
             {
                 _logger.LogInformation("執行 WindowsLog 同步...");
-                // This call has no wrapper of its own, so an exception here skips every later step
-                // and goes to the outer catch, which returns false.
-                windowsLogSuccess = await _dataSyncService.SyncDataAsync();
+                // This call catches inline, so an exception here counts as a failure
+                // instead of skipping the later steps.
+                try
+                {
+                    windowsLogSuccess = await _dataSyncService.SyncDataAsync();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "WindowsLog 同步過程中發生錯誤");
+                    windowsLogSuccess = false;
+                }
                 
                 if (windowsLogSuccess)
                 {
