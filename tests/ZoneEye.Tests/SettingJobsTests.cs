@@ -40,6 +40,14 @@ public class SettingJobsTests
         folders.DeleteFolder("web", web);
         Assert.Empty(folders.GetAllFolders());
         Assert.Empty(excludes.GetExcludePaths((int)ExcludeItemType.Folder, "web", web));
+
+        // A folder of the same name whose path starts with web's text keeps its rules when web is deleted.
+        string web2 = Path.Combine(root, "web2", "web");
+        folders.InsertFolder("web", web);
+        folders.InsertFolder("web", web2);
+        excludes.InsertExcludePath("web", Path.Combine(web2, "cache"));
+        folders.DeleteFolder("web", web);
+        Assert.Single(excludes.GetExcludePaths((int)ExcludeItemType.Folder, "web", web2));
     }
 
     [Fact]

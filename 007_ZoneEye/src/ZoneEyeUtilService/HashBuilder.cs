@@ -87,7 +87,7 @@ namespace ZoneEyeUtilService
             // 1. 刪除 FileTable 裡這個 Folder 的舊指紋
             var deleteParam = new DynamicParameters();
             deleteParam.Add("Folder", protectFolder);
-            deleteParam.Add("Path", protectPath + "%");
+            deleteParam.Add("Path", protectPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar + "%");
 
             // Old fingerprints are cleared before listing files, so an empty folder ends up with
             // none and gets no backup.

@@ -69,17 +69,17 @@ namespace ZoneEye.Module.Repositories
             using (IDbConnection db = _dbProvider.GetConnection())
             {
                 // All three deletes run as one batch: the folder row is matched exactly, while
-                // fingerprints and exclusions are matched by prefix through Path1.
+                // fingerprints and exclusions are matched as the folder itself or anything under it (Path1).
                 var sql = @"
                 DELETE FROM FolderTable WHERE Folder = @Folder AND Path = @Path0;
-                DELETE FROM FileTable WHERE Folder = @Folder AND FilePath LIKE @Path1;
-                DELETE FROM ExCludePath WHERE Folder = @Folder AND FilePath LIKE @Path1;";
+                DELETE FROM FileTable WHERE Folder = @Folder AND (FilePath = @Path0 OR FilePath LIKE @Path1);
+                DELETE FROM ExCludePath WHERE Folder = @Folder AND (FilePath = @Path0 OR FilePath LIKE @Path1);";
 
                 var parameters = new
                 {
                     Folder = folder,
                     Path0 = path,
-                    Path1 = path + "%"
+                    Path1 = path.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar + "%"
                 };
 
                 // affected is the total across the three statements. For example, 1 folder, 40

@@ -73,12 +73,12 @@ namespace ZoneEye.Module.Repositories
                 // partway leaves the earlier deletes applied.
                 string query = @"
                 DELETE FROM FolderTable WHERE Folder = @Folder AND Path = @Path0;
-                DELETE FROM FileTable WHERE Folder = @Folder AND FilePath LIKE @Path1;
-                DELETE FROM ExCludePath WHERE Folder = @Folder AND FilePath LIKE @Path1;";  // Path + "%" 代表路徑以 Path 開頭的所有子目錄或檔案路徑
+                DELETE FROM FileTable WHERE Folder = @Folder AND (FilePath = @Path0 OR FilePath LIKE @Path1);
+                DELETE FROM ExCludePath WHERE Folder = @Folder AND (FilePath = @Path0 OR FilePath LIKE @Path1);";  // Path + 分隔符號 + "%" 代表位於 Path 底下的所有子目錄或檔案路徑
 
-                // Path1 = path + "%" clears fingerprints and exclusions for everything under the
-                // folder, and sibling folders that share the prefix.
-                connection.Execute(query, new { Folder = folder, Path0 = path, Path1 = path + "%" });
+                // Path1 = path + separator + "%" clears fingerprints and exclusions for everything
+                // under the folder only.
+                connection.Execute(query, new { Folder = folder, Path0 = path, Path1 = path.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar + "%" });
             }
         }
         /// <summary>
