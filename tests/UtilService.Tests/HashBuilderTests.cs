@@ -48,20 +48,24 @@ public class HashBuilderTests
     }
 
     [Fact]
-    public void UtilService_EndsWithNonZeroCode_WhenTheRebuildFails()
+    public void UtilService_EndsWithNonZeroCode_AndRestartsTheListedServices_WhenTheRebuildFails()
     {
         // The program keeps its data in /usr/share/PrinoRen under Mono; the child sees an empty folder mounted there
         // (its own mount namespace), so it starts with no database and the rebuild fails.
-        string data = TestDb.TempDir(), exe = typeof(ZoneEyeUtilWorker).Assembly.Location;
+        string data = TestDb.TempDir(), exe = typeof(ZoneEyeUtilWorker).Assembly.Location, state = Path.Combine(data, "services.tsv");
         Directory.CreateDirectory("/usr/share/PrinoRen");
+        Directory.CreateDirectory(Path.Combine(data, "ZoneEye", "Logs"));
+        File.WriteAllText(Path.Combine(data, "ZoneEye", "Logs", "RecoverServices.txt"), "ZoneEyeLogs\n");
+        File.WriteAllText(state, "ZoneEyeLogs\tStopped\tAutomatic\t\n");
         var start = new ProcessStartInfo("unshare", $"-m sh -c 'mount --bind \"{data}\" /usr/share/PrinoRen && exec mono \"{exe}\"'")
         { UseShellExecute = false };
-        start.EnvironmentVariables["SERVICECONTROL_STATE"] = Path.Combine(data, "services.tsv");
+        start.EnvironmentVariables["SERVICECONTROL_STATE"] = state;
         using var child = Process.Start(start);
         bool ended = child.WaitForExit(60000);
         if (!ended) child.Kill();
 
         Assert.True(ended, "the utility service was still running 60 s after its failure");
         Assert.NotEqual(0, child.ExitCode);
+        Assert.StartsWith("ZoneEyeLogs\tRunning", File.ReadAllText(state));
     }
 }

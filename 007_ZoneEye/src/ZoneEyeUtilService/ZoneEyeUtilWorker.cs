@@ -79,10 +79,17 @@ public class ZoneEyeUtilWorker : BackgroundService
             rebuildScope.Fail(ex);
             rebuildScope.Dispose();
             _logger.LogError(ex, "ZoneEyeUtilService 執行失敗");
-            // Returning alone would leave the process running, so a failure ends it too, with a non-zero code
-            // (after the host has finished starting, as on the success path, or the exit waits on it).
-            await Task.Yield();
-            Environment.Exit(1);
+            try
+            {
+                await RecoverServicesFromFileAsync(batchId);
+            }
+            finally
+            {
+                // Returning alone would leave the process running, so a failure ends it too, with a non-zero code
+                // (after the host has finished starting, as on the success path, or the exit waits on it).
+                await Task.Yield();
+                Environment.Exit(1);
+            }
         }
     }
 
