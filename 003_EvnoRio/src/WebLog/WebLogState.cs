@@ -1,56 +1,48 @@
+using System.IO;
+using System.Text.Json;
+
 namespace EvnoRio.WebLog;
 
-/// <summary>每個日誌檔的讀取與指紋狀態。</summary>
-public sealed class WebLogFileState
+/// <summary>每個 IIS 來源的檢查點與巡檢狀態。</summary>
+public sealed class WebLogState
 {
-    public string Name { get; set; } = "";                      // 檔名（例 u_exYYMMDD.log）
-    public DateTime CreationUtc { get; set; }                   // 檔案的建立時間
-    public DateTime LastWriteUtc { get; set; }
-    /// <summary>
-    /// When this length differs from the current one, the file was changed since the last round.
-    /// </summary>
-    public long LastLength { get; set; }                        // 上次看到的檔案長度
-    public long Offset { get; set; }                            // 讀取進度
-    /// <summary>
-    /// This can trail Offset. Hashing and reading progress are tracked separately because each has
-    /// its own budget.
-    /// </summary>
-    public long HashedTo { get; set; }                          // 已計算指紋到哪裡
-    public List<WebLogSegment> Segments { get; set; } = [];     // 各區段指紋
-    public string? FinalHash { get; set; }                       // 【封存】檔案確定時的整體指紋
-    public long FinalLength { get; set; }
-    public DateTime? ArchivedUtc { get; set; }
-    public DateTime? LastVerifiedUtc { get; set; }               // 【封存】最後進行複驗的時間
-    public string Fields { get; set; } = "";                    // #Fields: 列
+    public int Version { get; set; } = 1;
+    /// <summary>全域來源游標。總彙整用 Count 取餘數，不必知道目前設定了幾個來源。</summary>
+    public int NextSourceIndex { get; set; }
 
-    /// <summary>
-    /// A file counts as archived exactly when a final hash is set. FinalLength and ArchivedUtc are
-    /// not checked.
-    /// </summary>
-    public bool IsArchived => FinalHash != null;
-}
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
-/// <summary>
-/// 檔案中一段範圍的指紋。
-/// </summary>
-public sealed class WebLogSegment
-{
-    public long Start { get; set; }
-    public long End { get; set; }
-    public string Hash { get; set; } = "";
-}
+    /// <summary>來源金鑰 → 狀態（鍵不分大小寫）。</summary>
+    public Dictionary<string, WebLogSourceState> Sources { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
-/// <summary>
-/// 一個日誌來源（站台）的讀取與指紋狀態。
-/// </summary>
-public sealed class WebLogSourceState
-{
-    public DateTime? LastRunUtc { get; set; }
-    public DateTime? FirstSeenUtc { get; set; }
-    public string? StaleReportedFor { get; set; }
-    /// <summary>
-    /// File names are matched case-insensitively, as Windows file names are.
-    /// </summary>
-    public Dictionary<string, WebLogFileState> Files { get; set; } =
-        new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>取得來源狀態；沒有就建立。</summary>
+    public WebLogSourceState For(string key)
+    {
+        // TryGetValue uses the dictionary's comparer, so keys differing only in case share one
+        // state; replacing Sources after deserializing may drop that comparer.
+        if (!Sources.TryGetValue(key, out var st)) Sources[key] = st = new WebLogSourceState();
+        return st;
+    }
+
+    public static WebLogState Load(string path)
+    {
+        try
+        {
+            if (File.Exists(path))
+                return JsonSerializer.Deserialize<WebLogState>(File.ReadAllText(path), Json) ?? new WebLogState();
+        }
+        catch { /* 狀態讀不到就從新的狀態開始，不影響服務 */ }
+        return new WebLogState();
+    }
+
+    public void Save(string path)
+    {
+        var dir = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+        // Writing to a side file and then moving it over the target keeps a crash mid-write from
+        // leaving a truncated state file.
+        var tmp = path + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(this, Json));
+        File.Move(tmp, path, overwrite: true);
+    }
 }
