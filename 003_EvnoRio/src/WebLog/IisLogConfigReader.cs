@@ -82,14 +82,14 @@ public static class IisLogConfigReader
             {
                 // 區分「沒有 IIS」和「有 IIS、但這個程式看不到它的設定檔」。
                 var iisDir = Path.GetDirectoryName(path);                           // .../inetsrv/config
-                var exists64 = iisDir != null && Directory.Exists(iisDir);          // 目錄看得到 ≠ 讀檔看得到
-                var w3wpExe = iisDir == null ? null
+                var configDirExists = iisDir != null && Directory.Exists(iisDir);          // 目錄看得到 ≠ 讀檔看得到
+                var inetsrvDir = iisDir == null ? null
                     : Path.GetDirectoryName(iisDir);                                 // .../inetsrv
-                var looks64 = w3wpExe != null && Directory.Exists(w3wpExe)
-                    && File.Exists(Path.Combine(w3wpExe, "w3wp.exe"));
+                var hasW3wp = inetsrvDir != null && Directory.Exists(inetsrvDir)
+                    && File.Exists(Path.Combine(inetsrvDir, "w3wp.exe"));
                 // Neither the config folder nor inetsrv\w3wp.exe is visible, so this is reported
                 // as no IIS rather than as an access problem.
-                if (!exists64 && !looks64)
+                if (!configDirExists && !hasW3wp)
                     return new IisLogConfigResult { IisFound = false, ConfigPath = path,
                         Message = "未偵測到 IIS（找不到 applicationHost.config）" };
 

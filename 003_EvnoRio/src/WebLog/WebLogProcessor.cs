@@ -98,8 +98,8 @@ public static class WebLogProcessor
         {
             // With no files left, every vanished file is treated as the oldest.
             bool wasOldest = oldestExisting is null || gone.LastWriteUtc <= oldestExisting.Value;
-            bool pstsOld = opt.RetentionDays > 0 && (now - gone.LastWriteUtc) > TimeSpan.FromDays(opt.RetentionDays);
-            var kind = wasOldest && pstsOld ? WebLogIssueKind.CleanedUp : WebLogIssueKind.Deleted;
+            bool pastRetention = opt.RetentionDays > 0 && (now - gone.LastWriteUtc) > TimeSpan.FromDays(opt.RetentionDays);
+            var kind = wasOldest && pastRetention ? WebLogIssueKind.CleanedUp : WebLogIssueKind.Deleted;
             // State is dropped even when integrity checks are off, so a later file with the same
             // name starts fresh.
             if (!opt.IntegrityEnabled) { st.Files.Remove(gone.Name); continue; }

@@ -382,9 +382,9 @@ public sealed class WebLogRunner
 
         // ── 紀錄寫入（一次寫入：監控紀錄／攻擊跡象紀錄／檔案狀態） ──
         var record = new WebLogRoundRecord { SiteKey = siteKey, SourceState = st, Run = run };
-        foreach (var ch2 in o.Changes)
+        foreach (var change in o.Changes)
         {
-            var f = ch2.Finding;
+            var f = change.Finding;
             record.AccessLogs.Add(new WebAccessLogEntry
             {
                 SiteKey = siteKey,
@@ -393,7 +393,7 @@ public sealed class WebLogRunner
                 Signal = f.Signal,
                 RuleName = f.RuleName,
                 Severity = f.Severity,
-                Count = ch2.Delta,
+                Count = change.Delta,
                 FirstTime = f.FirstUtc.ToLocalTime(),
                 LastTime = f.LastUtc.ToLocalTime(),
                 Sample = Clip(f.LastSample, 400),
@@ -410,7 +410,7 @@ public sealed class WebLogRunner
                 RuleId = f.RuleId,
                 RuleName = f.RuleName,
                 Severity = f.Severity,
-                Count = ch2.Delta,
+                Count = change.Delta,
                 FirstTime = f.FirstUtc.ToLocalTime(),
                 LastTime = f.LastUtc.ToLocalTime(),
                 Samples = Clip(string.Join("\n", f.Samples), 1000),

@@ -298,32 +298,32 @@ public sealed class WebSignalDetector
                 // A newline joins IP and path in the key, so an IP string can never run into the
                 // path part.
                 var key = ip + "\n" + stemLower;
-                var ps2 = GetPair(key, t);
+                var pair = GetPair(key, t);
                 if (isPost)
                 {
-                    ps2.Posts.Enqueue(t);
-                    while (ps2.Posts.Count > 0 && (t - ps2.Posts.Peek() > _bruteWindow || ps2.Posts.Count > _o.MaxQueue)) ps2.Posts.Dequeue();
-                    if (ps2.Posts.Count >= _brutePosts)
+                    pair.Posts.Enqueue(t);
+                    while (pair.Posts.Count > 0 && (t - pair.Posts.Peek() > _bruteWindow || pair.Posts.Count > _o.MaxQueue)) pair.Posts.Dequeue();
+                    if (pair.Posts.Count >= _brutePosts)
                     {
-                        if (!ps2.BruteTriggered) { ps2.BruteTriggered = true; Hit(ip, "WEB-BRUTE", _brute!, _brute!.Name, t, e, ps2.Posts.Count, ps2.Posts.Peek()); }
+                        if (!pair.BruteTriggered) { pair.BruteTriggered = true; Hit(ip, "WEB-BRUTE", _brute!, _brute!.Name, t, e, pair.Posts.Count, pair.Posts.Peek()); }
                         else Hit(ip, "WEB-BRUTE", _brute!, _brute!.Name, t, e, 1, null);
                     }
                 }
                 if (isSlow)
                 {
-                    ps2.Slow.Enqueue((t, e.TimeTakenMs));
-                    while (ps2.Slow.Count > 0 && (t - ps2.Slow.Peek().T > _delayWindow || ps2.Slow.Count > _o.MaxQueue)) ps2.Slow.Dequeue();
-                    if (ps2.Slow.Count >= _delayMinCount)
+                    pair.Slow.Enqueue((t, e.TimeTakenMs));
+                    while (pair.Slow.Count > 0 && (t - pair.Slow.Peek().T > _delayWindow || pair.Slow.Count > _o.MaxQueue)) pair.Slow.Dequeue();
+                    if (pair.Slow.Count >= _delayMinCount)
                     {
                         // The spread is measured over the whole current window of slow samples for
                         // this IP and path pair, not just over the newest two.
-                        var min = ps2.Slow.Min(x => x.Ms); var max = ps2.Slow.Max(x => x.Ms);
+                        var min = pair.Slow.Min(x => x.Ms); var max = pair.Slow.Max(x => x.Ms);
                         // 關鍵區分：這條路徑「一向慢」（自身基線）就不是注入確認。必須基線充足且
                         // 基線 median < 上限（沒有基線 → 沒有對照組 → 不判）才報 — 合法的慢查詢路徑
                         // （報表/搜尋/匯出）也會有很多慢請求，只有「平常快、現在一直慢」才是警訊。
                         if (ps != null && ps.Count >= _delayMinBaseline && max - min <= _delaySpread && ps.Median() < _delayBaselineMax)
                         {
-                            if (!ps2.DelayTriggered) { ps2.DelayTriggered = true; Hit(ip, "WEB-DELAY", _delay!, _delay!.Name, t, e, ps2.Slow.Count, ps2.Slow.Peek().T); }
+                            if (!pair.DelayTriggered) { pair.DelayTriggered = true; Hit(ip, "WEB-DELAY", _delay!, _delay!.Name, t, e, pair.Slow.Count, pair.Slow.Peek().T); }
                             else Hit(ip, "WEB-DELAY", _delay!, _delay!.Name, t, e, 1, null);
                         }
                     }
