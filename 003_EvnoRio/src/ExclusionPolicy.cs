@@ -11,7 +11,7 @@ namespace EvnoRio
 
     /// <summary>
     /// 正式掃描範圍排除規則（ExCludePath，Type：0 資料夾 / 1 檔案 / 2 全域）。
-    /// 用途：不論是主機實掃（DataGerenator）還是樣本掃描（水庫，A 模型步驟 2 / B 模型步驟 15），
+    /// 用途：不論是主機實掃（DataGerenator）還是樣本掃描（水庫），
     /// 凡命中排除路徑的檔案都跳過掃描、不列入樣本，確保兩邊掃描範圍一致。
     /// - 內建排除資料夾（BuiltinExcludeFolders）於檔案區段就排除，不論 ExCludePath 是否配置；
     ///   檢體中定義了這些路徑時，樣本掃描改以這裡為準（實測 = 掃描程式本身隱藏的排除規則）。

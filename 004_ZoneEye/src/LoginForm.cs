@@ -58,21 +58,21 @@ namespace ZoneEye {
             try {
                 // Filled with the hash of the entered password and then used to test for the
                 // factory default.
-                string newPwd = null; //驗證成功後的密碼 hash
+                string pwdHash = null; //驗證成功後的密碼 hash
 
-                if (ZoneEye.Module.Utility.IsLoginSuccess(txbPwd.Text, out newPwd))
+                if (ZoneEye.Module.Utility.IsLoginSuccess(txbPwd.Text, out pwdHash))
                 {
                     // The success log is not awaited, so a slow log write does not hold up the
                     // login.
                     EvnoRio.Utility.WriteLogAsync(EventCode.LoginSuccess, "【登入成功】");
 
-                    // W-64 首次登入強制設定密碼：載入密碼為出廠預設密碼時，先導向設定密碼頁。
+                    // 首次登入強制設定密碼：載入密碼為出廠預設密碼時，先導向設定密碼頁。
                     var settingRepo = new SettingRepository(DatabaseFactory.CreateDatabaseProvider(EvnoRio.Utility.DatabaseType, EvnoRio.Utility.ConnectionString), EvnoRio.Utility.DatabaseType);
                     // Runs only after a good login, so the first-password form can assume the
                     // current password is known.
-                    if (settingRepo.IsFactoryDefaultPassword(newPwd))
+                    if (settingRepo.IsFactoryDefaultPassword(pwdHash))
                     {
-                        using (var firstPwdForm = new FirstPasswordForm(settingRepo, newPwd))
+                        using (var firstPwdForm = new FirstPasswordForm(settingRepo, pwdHash))
                         {
                             if (firstPwdForm.ShowDialog(this) != DialogResult.OK)
                             {

@@ -77,27 +77,27 @@ public static class BuiltinWebRules
         var list = new List<AttackRule>();
 
         // ── 網址（sqli／path-trav／xss／cmd-inj／enc-evade／tpl-inj 重用 BuiltinAttackRules）──
-        list.Add(FromW71(
+        list.Add(UrlRuleFromAttackRules(
             "MELNERIO-0000-0101", "網址：SQL 注入", "高",
             "網址或查詢字串含 SQL 注入語法（時間延遲、堆疊查詢／聯集、恆真條件）。例：?id=1' union select …",
             "SQLI-TIME", "SQLI-STACK", "SQLI-TAUT"));
-        list.Add(FromW71(
+        list.Add(UrlRuleFromAttackRules(
             "MELNERIO-0000-0102", "網址：路徑穿越", "高",
             "以 ../ 等方式嘗試讀取網站目錄以外的檔案，例：?file=../../../windows/win.ini",
             "PATH-TRAV"));
-        list.Add(FromW71(
+        list.Add(UrlRuleFromAttackRules(
             "MELNERIO-0000-0103", "網址：跨站腳本", "高",
             "網址或查詢字串含可執行的腳本標籤或事件屬性，例：?q=<script>…",
             "XSS"));
-        list.Add(FromW71(
+        list.Add(UrlRuleFromAttackRules(
             "MELNERIO-0000-0104", "網址：OS 命令注入", "高",
             "網址或查詢字串含作業系統命令串接，例：?host=1;whoami",
             "CMD-INJ"));
-        list.Add(FromW71(
+        list.Add(UrlRuleFromAttackRules(
             "MELNERIO-0000-0105", "網址：編碼繞過", "高",
             "以 UTF-8 過長編碼、雙重 URL 編碼、空字元等方式繞過檢查",
             "ENC-EVADE"));
-        list.Add(FromW71(
+        list.Add(UrlRuleFromAttackRules(
             "MELNERIO-0000-0106", "網址：樣板／表達式注入", "中",
             "網址或查詢字串含樣板或表達式語法（含 JNDI 查詢），例：${7*7}",
             "TPL-INJ"));
@@ -178,7 +178,7 @@ public static class BuiltinWebRules
     }
 
     /// <summary>組一條「網址」域規則：沿用 BuiltinAttackRules 的前置篩選字串與比對式（全部 MatchRaw 時才為 true）。</summary>
-    private static AttackRule FromW71(string id, string name, string severity, string desc, params string[] codes)
+    private static AttackRule UrlRuleFromAttackRules(string id, string name, string severity, string desc, params string[] codes)
     {
         // First throws if a code is missing from BuiltinAttackRules, which makes the type
         // initializer fail and every member of this class unusable.

@@ -136,7 +136,7 @@ namespace ZoneEye.Module.Repositories
                     : "SELECT DefaultYDPwd FROM Setting LIMIT 1";
                 var encryptedPwd = conn.QueryFirstOrDefault<string>(selectSql);
 
-                // W-65 首次登入留下的是 SHA-256，舊版才是 AES 密文；相容兩者。
+                // 首次登入留下的是 SHA-256，舊版才是 AES 密文；相容兩者。
                 if (IsSha256Hex(encryptedPwd))
                 {
                     // 明文不可逆，不能 ChangePwd（它會 SHA-256）；直接把現行密碼(SHA-256)強制改回出廠(密文雜湊)
@@ -180,7 +180,7 @@ namespace ZoneEye.Module.Repositories
         }
 
         /// <summary>
-        /// W-64：判斷這次登入的密碼雜湊是否為「出廠預設密碼」。
+        /// 判斷這次登入的密碼雜湊是否為「出廠預設密碼」。
         /// 原理：Setting.DefaultYDPwd 是出廠時 AES_Encrypt(明文) 的密文；只要明文 SHA-256 不等於登入密碼雜湊，
         /// 就表示非出廠（或已變更）。避免把出廠明文散落寫死在程式裡。
         /// </summary>
@@ -197,7 +197,7 @@ namespace ZoneEye.Module.Repositories
                         : "SELECT DefaultYDPwd FROM Setting LIMIT 1";
                     string encPwd = conn.QueryFirstOrDefault<string>(selectSql);
                     if (string.IsNullOrWhiteSpace(encPwd)) return false;
-                    // W-65 首次登入把出廠密碼留成 SHA-256；舊版是 AES 密文 → 還原明文再雜湊。兩者都支援。
+                    // 首次登入把出廠密碼留成 SHA-256；舊版是 AES 密文 → 還原明文再雜湊。兩者都支援。
                     string factorySha = IsSha256Hex(encPwd)
                         ? encPwd
                         : EvnoRio.Utility.HashDataWithSHA256(EvnoRio.Utility.AES_Decrypt(encPwd, DefaultPwdAesKey, DefaultPwdAesIv));
