@@ -21,7 +21,7 @@ public partial class Utility
     }
 
     /// <summary>檔案內容的 SHA-256（小寫 hex）。</summary>
-    public static string HashFiles(string path)
+    public static string HashFile(string path)
     {
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         return Convert.ToHexStringLower(SHA256.HashData(fs));

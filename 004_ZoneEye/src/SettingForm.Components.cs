@@ -91,7 +91,7 @@ namespace ZoneEye
             ActiveServiceBtn = new Button();
             CreateServiceBtn = new Button();
             DelServiceBtn = new Button();
-            lbl_BelteNorPeriodStatus = new Label();
+            lbl_BelteNorStatus = new Label();
             ServiceSetBtn01 = new Button();
             tabPage2 = new TabPage();
             button9 = new Button();
@@ -802,7 +802,7 @@ namespace ZoneEye
             tabPage3.Controls.Add(ActiveServiceBtn);
             tabPage3.Controls.Add(CreateServiceBtn);
             tabPage3.Controls.Add(DelServiceBtn);
-            tabPage3.Controls.Add(lbl_BelteNorPeriodStatus);
+            tabPage3.Controls.Add(lbl_BelteNorStatus);
             tabPage3.Controls.Add(ServiceSetBtn01);
             tabPage3.Font = new Font("微軟正黑體", 12F);
             tabPage3.Location = new Point(4, 28);
@@ -951,13 +951,13 @@ namespace ZoneEye
             DelServiceBtn.UseVisualStyleBackColor = true;
             DelServiceBtn.Click += new EventHandler(DelServiceBtn_Click);
             // 
-            // lbl_BelteNorPeriodStatus
+            // lbl_BelteNorStatus
             // 
-            lbl_BelteNorPeriodStatus.AutoSize = true;
-            lbl_BelteNorPeriodStatus.Location = new Point(25, 52);
-            lbl_BelteNorPeriodStatus.Name = "lbl_BelteNorPeriodStatus";
-            lbl_BelteNorPeriodStatus.Size = new Size(0, 20);
-            lbl_BelteNorPeriodStatus.TabIndex = 1;
+            lbl_BelteNorStatus.AutoSize = true;
+            lbl_BelteNorStatus.Location = new Point(25, 52);
+            lbl_BelteNorStatus.Name = "lbl_BelteNorStatus";
+            lbl_BelteNorStatus.Size = new Size(0, 20);
+            lbl_BelteNorStatus.TabIndex = 1;
             // 
             // ServiceSetBtn01
             // 
@@ -1229,7 +1229,7 @@ namespace ZoneEye
             IISLogsPathBtn.TabIndex = 5;
             IISLogsPathBtn.Text = "瀏覽...";
             IISLogsPathBtn.UseVisualStyleBackColor = true;
-            IISLogsPathBtn.Click += new EventHandler(IISLogsPathBtn_Click_1);
+            IISLogsPathBtn.Click += new EventHandler(IISLogsPathBtn_Click);
             // 
             // IISLogsPathTxt
             // 

@@ -148,7 +148,7 @@ namespace ZoneEye
         private Button ActiveServiceBtn;
         private Button CreateServiceBtn;
         private Button DelServiceBtn;
-        private Label lbl_BelteNorPeriodStatus;
+        private Label lbl_BelteNorStatus;
         private Button ServiceSetBtn01;
         private TabPage tabPage2;
         private Button button9;

@@ -66,7 +66,7 @@ namespace ZoneEye
             }
         }
 
-        private void IISLogsPathBtn_Click_1(object sender, EventArgs e)
+        private void IISLogsPathBtn_Click(object sender, EventArgs e)
         {
             if (folderBrowserDialog1.ShowDialog() == DialogResult.OK)
             {
@@ -267,13 +267,13 @@ namespace ZoneEye
                 {
                     service.Start();
                     service.WaitForStatus(ServiceControllerStatus.Running, timeout);
-                    lbl_BelteNorPeriodStatus.Text = "檔案即時監控中";
+                    lbl_BelteNorStatus.Text = "檔案即時監控中";
                 }
                 else
                 {
                     service.Stop();
                     service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                    lbl_BelteNorPeriodStatus.Text = "即時監控已關閉";
+                    lbl_BelteNorStatus.Text = "即時監控已關閉";
                 }
             }
             catch (Exception ex)
@@ -430,7 +430,7 @@ namespace ZoneEye
 
         }
 
-        #region EmailSeting
+        #region EmailSetting
 
         private void button10_Click(object sender, EventArgs e)
         {
@@ -483,16 +483,16 @@ namespace ZoneEye
                 MessageBox.Show("請填寫寄信者名稱");
                 return;
             }
-            var paramiters = new DynamicParameters();
-            paramiters.Add("SenderName", SenderNameTxt.Text);
-            paramiters.Add("SenderMail", SenderMailTxt.Text);
-            paramiters.Add("SMTPHost", SMTPTxt.Text);
-            paramiters.Add("Port", PortTxt.Text);
-            paramiters.Add("Account", AccountTxt.Text);
-            paramiters.Add("Password", PasswordTxt.Text);
-            paramiters.Add("EnableSsl", SSLChk.Checked);
+            var parameters = new DynamicParameters();
+            parameters.Add("SenderName", SenderNameTxt.Text);
+            parameters.Add("SenderMail", SenderMailTxt.Text);
+            parameters.Add("SMTPHost", SMTPTxt.Text);
+            parameters.Add("Port", PortTxt.Text);
+            parameters.Add("Account", AccountTxt.Text);
+            parameters.Add("Password", PasswordTxt.Text);
+            parameters.Add("EnableSsl", SSLChk.Checked);
 
-            _settingRepo.EmailServerSave(paramiters);
+            _settingRepo.EmailServerSave(parameters);
             MessageBox.Show("儲存成功!");
 
         }
@@ -624,7 +624,7 @@ namespace ZoneEye
                 return;
             }
 
-            string extensVersionID = LV.Items[LV.SelectedIndices[0]].SubItems[1].Text;
+            string folderName = LV.Items[LV.SelectedIndices[0]].SubItems[1].Text;
             string protectFolderPath = LV.Items[LV.SelectedIndices[0]].SubItems[2].Text;
             var openFileDialog = new OpenFileDialog
             {
@@ -679,7 +679,7 @@ namespace ZoneEye
                 {
                     try
                     {
-                        _excludePathRepo.InsertBatchExcludeFiles(newFiles, extensVersionID);
+                        _excludePathRepo.InsertBatchExcludeFiles(newFiles, folderName);
                         GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV3, EvnoRio.Enum.ExcludeItemType.File);
                     }
                     catch (Exception ex)

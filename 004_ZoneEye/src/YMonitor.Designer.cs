@@ -18,7 +18,7 @@ namespace ZoneEye
             panel1 = new System.Windows.Forms.Panel();
             lbl_ProtectStatus = new System.Windows.Forms.Label();
             ProtectStatus_Btn = new System.Windows.Forms.Button();
-            lbl_BelteNorPeriodStatus = new System.Windows.Forms.Label();
+            lbl_BelteNorStatus = new System.Windows.Forms.Label();
             StartBelteNorBtn = new System.Windows.Forms.Button();
             lbl_BelteNorLogs = new System.Windows.Forms.Label();
             BelteNorLogs_Btn = new System.Windows.Forms.Button();
@@ -46,7 +46,7 @@ namespace ZoneEye
             panel1.BackColor = System.Drawing.Color.FromArgb(250, 250, 250);
             panel1.Controls.Add(lbl_ProtectStatus);
             panel1.Controls.Add(ProtectStatus_Btn);
-            panel1.Controls.Add(lbl_BelteNorPeriodStatus);
+            panel1.Controls.Add(lbl_BelteNorStatus);
             panel1.Controls.Add(StartBelteNorBtn);
             panel1.Location = new System.Drawing.Point(49, 33);
             panel1.Name = "panel1";
@@ -74,16 +74,16 @@ namespace ZoneEye
             ProtectStatus_Btn.UseVisualStyleBackColor = true;
             ProtectStatus_Btn.Click += new System.EventHandler(ProtectStatus_Btn_Click);
             // 
-            // lbl_BelteNorPeriodStatus
+            // lbl_BelteNorStatus
             // 
-            lbl_BelteNorPeriodStatus.AutoSize = true;
-            lbl_BelteNorPeriodStatus.Font = new System.Drawing.Font("微軟正黑體", 12F);
-            lbl_BelteNorPeriodStatus.ForeColor = System.Drawing.Color.Blue;
-            lbl_BelteNorPeriodStatus.Location = new System.Drawing.Point(14, 77);
-            lbl_BelteNorPeriodStatus.Name = "lbl_BelteNorPeriodStatus";
-            lbl_BelteNorPeriodStatus.Size = new System.Drawing.Size(105, 20);
-            lbl_BelteNorPeriodStatus.TabIndex = 16;
-            lbl_BelteNorPeriodStatus.Text = "檔案即時監控";
+            lbl_BelteNorStatus.AutoSize = true;
+            lbl_BelteNorStatus.Font = new System.Drawing.Font("微軟正黑體", 12F);
+            lbl_BelteNorStatus.ForeColor = System.Drawing.Color.Blue;
+            lbl_BelteNorStatus.Location = new System.Drawing.Point(14, 77);
+            lbl_BelteNorStatus.Name = "lbl_BelteNorStatus";
+            lbl_BelteNorStatus.Size = new System.Drawing.Size(105, 20);
+            lbl_BelteNorStatus.TabIndex = 16;
+            lbl_BelteNorStatus.Text = "檔案即時監控";
             // 
             // StartBelteNorBtn
             // 
@@ -270,7 +270,7 @@ namespace ZoneEye
             Controls.Add(panel1);
             FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             Name = "YMonitor";
-            Activated += new System.EventHandler(YMonitor_Activited);
+            Activated += new System.EventHandler(YMonitor_Activated);
             Load += new System.EventHandler(YMonitor_Load);
             panel1.ResumeLayout(false);
             panel1.PerformLayout();
@@ -289,7 +289,7 @@ namespace ZoneEye
         private System.Windows.Forms.Button StartBelteNorBtn;
         private System.Windows.Forms.Label LicenseInfo;
         private System.Windows.Forms.ListView IntegrityLV;
-        private System.Windows.Forms.Label lbl_BelteNorPeriodStatus;
+        private System.Windows.Forms.Label lbl_BelteNorStatus;
         private System.Windows.Forms.Button ProtectStatus_Btn;
         private System.IO.FileSystemWatcher fileSystemWatcher1;
         private System.Windows.Forms.Label label2;

@@ -133,7 +133,7 @@ namespace ZoneEye
             progressBar.Value = 68;
         }
 
-        private void YMonitor_Activited(object sender, EventArgs e)
+        private void YMonitor_Activated(object sender, EventArgs e)
         {
             scanData = new EvnoRio.ScanData(EvnoRio.Utility.ConnectionString);
 
@@ -157,7 +157,7 @@ namespace ZoneEye
             EvnoRio.Services services = new EvnoRio.Services();
             services.AddStartServices();
 
-            InforUpdateTimer(5);
+            InfoUpdateTimer(5);
 
             ServiceCheckTimer(2);
         }
@@ -275,7 +275,7 @@ namespace ZoneEye
         }
 
 
-        void InforUpdateTimer(double CheckMinute)
+        void InfoUpdateTimer(double CheckMinute)
         {
             basicInfo = new EvnoRio.BasicInfo(new EvnoRio.Repositories.BasicInfoRepository());
             // 计算首次执行的时间
@@ -353,7 +353,7 @@ namespace ZoneEye
                         {
                             GetLastCheckList();
 
-                            GetSySLogTable();
+                            GetRealCompareLogTable();
                         }));
                     try
                     {
@@ -362,7 +362,7 @@ namespace ZoneEye
                             // 第一个服务正在运行的操作
                             this.Invoke(new MethodInvoker(() =>
                             {
-                                lbl_BelteNorPeriodStatus.Text = "檔案即時監控中";
+                                lbl_BelteNorStatus.Text = "檔案即時監控中";
 
                             }));
                         }
@@ -371,7 +371,7 @@ namespace ZoneEye
                             //其他情况下的操作
                             this.Invoke(new MethodInvoker(() =>
                             {
-                                lbl_BelteNorPeriodStatus.Text = "即時監控已關閉";
+                                lbl_BelteNorStatus.Text = "即時監控已關閉";
 
                             }));
                         }
@@ -381,7 +381,7 @@ namespace ZoneEye
                         // 当服务不存在或无法访问时捕获异常
                         this.Invoke(new MethodInvoker(() =>
                         {
-                            lbl_BelteNorPeriodStatus.Text = "檔案即時監控未安裝";
+                            lbl_BelteNorStatus.Text = "檔案即時監控未安裝";
 
                         }));
                     }
@@ -493,7 +493,7 @@ namespace ZoneEye
         }
 
 
-        private void GetSySLogTable()
+        private void GetRealCompareLogTable()
         {
             // TopNLV 內容清除
             TopNLV.Items.Clear();
@@ -537,7 +537,7 @@ namespace ZoneEye
                     // 止的服务启动
                     BelteNorServiceChk.Start();
                     BelteNorServiceChk.WaitForStatus(ServiceControllerStatus.Running, timeout);
-                    lbl_BelteNorPeriodStatus.Text = "檔案即時監控中";
+                    lbl_BelteNorStatus.Text = "檔案即時監控中";
 
                     // 等待服务状态变为 Running
                     EvnoRio.Utility.WriteLog("000", "【即時監控服務啟動】");
@@ -548,7 +548,7 @@ namespace ZoneEye
                     //執行中的服務停止
                     BelteNorServiceChk.Stop();
                     BelteNorServiceChk.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                    lbl_BelteNorPeriodStatus.Text = "即時監控已關閉";
+                    lbl_BelteNorStatus.Text = "即時監控已關閉";
 
 
                     // 等待服务状态变为 Stopped

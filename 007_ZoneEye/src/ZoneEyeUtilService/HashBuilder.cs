@@ -91,7 +91,7 @@ namespace ZoneEyeUtilService
 
             // Old fingerprints are cleared before listing files, so an empty folder ends up with
             // none and gets no backup.
-            _fileHashGenRepo.FileTableDetele(deleteParam);
+            _fileHashGenRepo.FileTableDelete(deleteParam);
             ActionLogger.WriteInstant(batchId, ActionService.UtilService, ActionType.HashClear, ActionResult.OK,
                 protectPath, null, "已清空此資料夾的舊指紋（FileTable）");
 
@@ -123,7 +123,7 @@ namespace ZoneEyeUtilService
                     }
 
                     var fileName = Path.GetFileName(filePath);
-                    var fileHash = Utility.HashFiles(filePath);
+                    var fileHash = Utility.HashFile(filePath);
 
                     var insertParam = new DynamicParameters();
                     insertParam.Add("Folder", protectFolder);

@@ -31,7 +31,7 @@ namespace ZoneEye.Module.Repositories
             }
         }
 
-        public void FileTableDetele(DynamicParameters param)
+        public void FileTableDelete(DynamicParameters param)
         {
             using (IDbConnection db = _dbProvider.GetConnection())
             {

@@ -229,7 +229,7 @@ namespace ZoneEye.Module.Repositories
             }
         }
 
-        public void LogDetele(DynamicParameters param, System.Windows.Forms.CheckedListBox.CheckedItemCollection checkedItems)
+        public void LogDelete(DynamicParameters param, System.Windows.Forms.CheckedListBox.CheckedItemCollection checkedItems)
         {
             using (IDbConnection db = _dbProvider.GetConnection())
             {

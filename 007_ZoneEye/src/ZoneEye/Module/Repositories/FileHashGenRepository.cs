@@ -37,7 +37,7 @@ namespace ZoneEye.Module.Repositories
         /// <summary>
         /// 刪除指定的 FileTable 檔案
         /// </summary>
-        public void FileTableDetele(DynamicParameters param)
+        public void FileTableDelete(DynamicParameters param)
         {
             using (IDbConnection connection = _dbProvider.GetConnection())
             {
