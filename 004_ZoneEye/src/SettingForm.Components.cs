@@ -34,8 +34,8 @@ namespace ZoneEye
             tabPage6 = new TabPage();
             TestMailTxt = new TextBox();
             label17 = new Label();
-            button10 = new Button();
-            button8 = new Button();
+            btnMailTest = new Button();
+            btnMailSave = new Button();
             SenderMailTxt = new TextBox();
             label16 = new Label();
             SenderNameTxt = new TextBox();
@@ -50,9 +50,9 @@ namespace ZoneEye
             SMTPTxt = new TextBox();
             label6 = new Label();
             tabPage4 = new TabPage();
-            button3 = new Button();
+            btnDiskAlertDelete = new Button();
             groupBox2 = new GroupBox();
-            button1 = new Button();
+            btnDiskAlertSave = new Button();
             label1 = new Label();
             DiskInfoCombo = new ComboBox();
             label2 = new Label();
@@ -69,7 +69,7 @@ namespace ZoneEye
             lblNetworkHighUnit = new Label();
             label30 = new Label();
             label29 = new Label();
-            button11 = new Button();
+            btnHostInfoSave = new Button();
             EventsCodeTxt = new TextBox();
             label27 = new Label();
             groupBox5 = new GroupBox();
@@ -94,7 +94,7 @@ namespace ZoneEye
             lbl_BelteNorStatus = new Label();
             ServiceSetBtn01 = new Button();
             tabPage2 = new TabPage();
-            button9 = new Button();
+            btnBackupSave = new Button();
             groupBox3 = new GroupBox();
             grpZipPwd = new GroupBox();
             lblZipPwdStatus = new Label();
@@ -111,7 +111,7 @@ namespace ZoneEye
             label10 = new Label();
             BackPathTxt = new TextBox();
             tabPage5 = new TabPage();
-            button2 = new Button();
+            btnIISLogDelete = new Button();
             groupBox4 = new GroupBox();
             IISLogsPathSaveBtn = new Button();
             label9 = new Label();
@@ -125,27 +125,27 @@ namespace ZoneEye
             label25 = new Label();
             防護資料夾_刪除排除資料夾 = new Button();
             防護資料夾_新增排除資料夾 = new Button();
-            LV2 = new ListView();
+            ExcludeFolderLV = new ListView();
             tpExcludeFiles = new TabPage();
             label26 = new Label();
             btnDelExcludeFile = new Button();
             btnAddExcludeFile = new Button();
-            LV3 = new ListView();
+            ExcludeFileLV = new ListView();
             tpGlobal = new TabPage();
             label28 = new Label();
             btnDelGlobalExcludeFile = new Button();
             btnAddGlobalExcludeFile = new Button();
             TxtGlobalFileName = new TextBox();
-            LV4 = new ListView();
+            GlobalExcludeLV = new ListView();
             label4 = new Label();
-            button5 = new Button();
+            btnProtectFolderDelete = new Button();
             groupBox1 = new GroupBox();
             label22 = new Label();
             防護資料夾_新增 = new Button();
             label3 = new Label();
             ProtectionPathBtn = new Button();
             ProtectionPathTxt = new TextBox();
-            LV = new ListView();
+            ProtectFolderLV = new ListView();
             tabControl1 = new TabControl();
             tpCentralSync = new TabPage();
             lblSyncHint = new Label();
@@ -341,8 +341,8 @@ namespace ZoneEye
             // 
             tabPage6.Controls.Add(TestMailTxt);
             tabPage6.Controls.Add(label17);
-            tabPage6.Controls.Add(button10);
-            tabPage6.Controls.Add(button8);
+            tabPage6.Controls.Add(btnMailTest);
+            tabPage6.Controls.Add(btnMailSave);
             tabPage6.Controls.Add(SenderMailTxt);
             tabPage6.Controls.Add(label16);
             tabPage6.Controls.Add(SenderNameTxt);
@@ -381,27 +381,27 @@ namespace ZoneEye
             label17.TabIndex = 15;
             label17.Text = "測試信箱：";
             // 
-            // button10
+            // btnMailTest
             // 
-            button10.Location = new Point(322, 488);
-            button10.Margin = new Padding(3, 2, 3, 2);
-            button10.Name = "button10";
-            button10.Size = new Size(98, 43);
-            button10.TabIndex = 14;
-            button10.Text = "測試發信";
-            button10.UseVisualStyleBackColor = true;
-            button10.Click += new EventHandler(button10_Click);
+            btnMailTest.Location = new Point(322, 488);
+            btnMailTest.Margin = new Padding(3, 2, 3, 2);
+            btnMailTest.Name = "btnMailTest";
+            btnMailTest.Size = new Size(98, 43);
+            btnMailTest.TabIndex = 14;
+            btnMailTest.Text = "測試發信";
+            btnMailTest.UseVisualStyleBackColor = true;
+            btnMailTest.Click += new EventHandler(btnMailTest_Click);
             // 
-            // button8
+            // btnMailSave
             // 
-            button8.Location = new Point(328, 317);
-            button8.Margin = new Padding(3, 2, 3, 2);
-            button8.Name = "button8";
-            button8.Size = new Size(98, 43);
-            button8.TabIndex = 13;
-            button8.Text = "儲存設定";
-            button8.UseVisualStyleBackColor = true;
-            button8.Click += new EventHandler(button8_Click);
+            btnMailSave.Location = new Point(328, 317);
+            btnMailSave.Margin = new Padding(3, 2, 3, 2);
+            btnMailSave.Name = "btnMailSave";
+            btnMailSave.Size = new Size(98, 43);
+            btnMailSave.TabIndex = 13;
+            btnMailSave.Text = "儲存設定";
+            btnMailSave.UseVisualStyleBackColor = true;
+            btnMailSave.Click += new EventHandler(btnMailSave_Click);
             // 
             // SenderMailTxt
             // 
@@ -519,7 +519,7 @@ namespace ZoneEye
             // 
             // tabPage4
             // 
-            tabPage4.Controls.Add(button3);
+            tabPage4.Controls.Add(btnDiskAlertDelete);
             tabPage4.Controls.Add(groupBox2);
             tabPage4.Controls.Add(DiskInfoLV);
             tabPage4.Location = new Point(4, 28);
@@ -530,20 +530,20 @@ namespace ZoneEye
             tabPage4.Text = "磁碟資訊";
             tabPage4.UseVisualStyleBackColor = true;
             // 
-            // button3
+            // btnDiskAlertDelete
             // 
-            button3.Location = new Point(506, 171);
-            button3.Margin = new Padding(3, 2, 3, 2);
-            button3.Name = "button3";
-            button3.Size = new Size(104, 40);
-            button3.TabIndex = 10;
-            button3.Text = "刪除";
-            button3.UseVisualStyleBackColor = true;
-            button3.Click += new EventHandler(button3_Click);
+            btnDiskAlertDelete.Location = new Point(506, 171);
+            btnDiskAlertDelete.Margin = new Padding(3, 2, 3, 2);
+            btnDiskAlertDelete.Name = "btnDiskAlertDelete";
+            btnDiskAlertDelete.Size = new Size(104, 40);
+            btnDiskAlertDelete.TabIndex = 10;
+            btnDiskAlertDelete.Text = "刪除";
+            btnDiskAlertDelete.UseVisualStyleBackColor = true;
+            btnDiskAlertDelete.Click += new EventHandler(btnDiskAlertDelete_Click);
             // 
             // groupBox2
             // 
-            groupBox2.Controls.Add(button1);
+            groupBox2.Controls.Add(btnDiskAlertSave);
             groupBox2.Controls.Add(label1);
             groupBox2.Controls.Add(DiskInfoCombo);
             groupBox2.Controls.Add(label2);
@@ -558,16 +558,16 @@ namespace ZoneEye
             groupBox2.TabStop = false;
             groupBox2.Text = "Disk Information";
             // 
-            // button1
+            // btnDiskAlertSave
             // 
-            button1.Location = new Point(467, 62);
-            button1.Margin = new Padding(3, 2, 3, 2);
-            button1.Name = "button1";
-            button1.Size = new Size(104, 37);
-            button1.TabIndex = 9;
-            button1.Text = "儲存";
-            button1.UseVisualStyleBackColor = true;
-            button1.Click += new EventHandler(button1_Click);
+            btnDiskAlertSave.Location = new Point(467, 62);
+            btnDiskAlertSave.Margin = new Padding(3, 2, 3, 2);
+            btnDiskAlertSave.Name = "btnDiskAlertSave";
+            btnDiskAlertSave.Size = new Size(104, 37);
+            btnDiskAlertSave.TabIndex = 9;
+            btnDiskAlertSave.Text = "儲存";
+            btnDiskAlertSave.UseVisualStyleBackColor = true;
+            btnDiskAlertSave.Click += new EventHandler(btnDiskAlertSave_Click);
             // 
             // label1
             // 
@@ -634,7 +634,7 @@ namespace ZoneEye
             tabPage7.Controls.Add(lblNetworkHighUnit);
             tabPage7.Controls.Add(label30);
             tabPage7.Controls.Add(label29);
-            tabPage7.Controls.Add(button11);
+            tabPage7.Controls.Add(btnHostInfoSave);
             tabPage7.Controls.Add(EventsCodeTxt);
             tabPage7.Controls.Add(label27);
             tabPage7.Controls.Add(groupBox5);
@@ -725,16 +725,16 @@ namespace ZoneEye
             label29.TabIndex = 15;
             label29.Text = "CPU高於：";
             // 
-            // button11
+            // btnHostInfoSave
             // 
-            button11.Location = new Point(484, 255);
-            button11.Margin = new Padding(3, 2, 3, 2);
-            button11.Name = "button11";
-            button11.Size = new Size(98, 36);
-            button11.TabIndex = 14;
-            button11.Text = "儲存";
-            button11.UseVisualStyleBackColor = true;
-            button11.Click += new EventHandler(button11_Click);
+            btnHostInfoSave.Location = new Point(484, 255);
+            btnHostInfoSave.Margin = new Padding(3, 2, 3, 2);
+            btnHostInfoSave.Name = "btnHostInfoSave";
+            btnHostInfoSave.Size = new Size(98, 36);
+            btnHostInfoSave.TabIndex = 14;
+            btnHostInfoSave.Text = "儲存";
+            btnHostInfoSave.UseVisualStyleBackColor = true;
+            btnHostInfoSave.Click += new EventHandler(btnHostInfoSave_Click);
             // 
             // EventsCodeTxt
             // 
@@ -972,7 +972,7 @@ namespace ZoneEye
             // 
             // tabPage2
             // 
-            tabPage2.Controls.Add(button9);
+            tabPage2.Controls.Add(btnBackupSave);
             tabPage2.Controls.Add(groupBox3);
             tabPage2.Controls.Add(grpZipPwd);
             tabPage2.Font = new Font("微軟正黑體", 12F);
@@ -985,16 +985,16 @@ namespace ZoneEye
             tabPage2.Text = "備份與隔離";
             tabPage2.UseVisualStyleBackColor = true;
             // 
-            // button9
+            // btnBackupSave
             // 
-            button9.Location = new Point(496, 252);
-            button9.Margin = new Padding(3, 2, 3, 2);
-            button9.Name = "button9";
-            button9.Size = new Size(103, 37);
-            button9.TabIndex = 3;
-            button9.Text = "儲存設定";
-            button9.UseVisualStyleBackColor = true;
-            button9.Click += new EventHandler(button9_Click);
+            btnBackupSave.Location = new Point(496, 252);
+            btnBackupSave.Margin = new Padding(3, 2, 3, 2);
+            btnBackupSave.Name = "btnBackupSave";
+            btnBackupSave.Size = new Size(103, 37);
+            btnBackupSave.TabIndex = 3;
+            btnBackupSave.Text = "儲存設定";
+            btnBackupSave.UseVisualStyleBackColor = true;
+            btnBackupSave.Click += new EventHandler(btnBackupSave_Click);
             // 
             // groupBox3
             // 
@@ -1157,7 +1157,7 @@ namespace ZoneEye
             // 
             // tabPage5
             // 
-            tabPage5.Controls.Add(button2);
+            tabPage5.Controls.Add(btnIISLogDelete);
             tabPage5.Controls.Add(groupBox4);
             tabPage5.Controls.Add(IISLogFolderLV);
             tabPage5.Location = new Point(4, 28);
@@ -1168,17 +1168,17 @@ namespace ZoneEye
             tabPage5.Text = "IIS_Logs防護";
             tabPage5.UseVisualStyleBackColor = true;
             // 
-            // button2
+            // btnIISLogDelete
             // 
-            button2.Font = new Font("微軟正黑體", 12F);
-            button2.Location = new Point(501, 175);
-            button2.Margin = new Padding(3, 2, 3, 2);
-            button2.Name = "button2";
-            button2.Size = new Size(85, 37);
-            button2.TabIndex = 9;
-            button2.Text = "刪除";
-            button2.UseVisualStyleBackColor = true;
-            button2.Click += new EventHandler(button2_Click);
+            btnIISLogDelete.Font = new Font("微軟正黑體", 12F);
+            btnIISLogDelete.Location = new Point(501, 175);
+            btnIISLogDelete.Margin = new Padding(3, 2, 3, 2);
+            btnIISLogDelete.Name = "btnIISLogDelete";
+            btnIISLogDelete.Size = new Size(85, 37);
+            btnIISLogDelete.TabIndex = 9;
+            btnIISLogDelete.Text = "刪除";
+            btnIISLogDelete.UseVisualStyleBackColor = true;
+            btnIISLogDelete.Click += new EventHandler(btnIISLogDelete_Click);
             // 
             // groupBox4
             // 
@@ -1254,9 +1254,9 @@ namespace ZoneEye
             tabPage1.Controls.Add(chkOnlyAlert);
             tabPage1.Controls.Add(tabControl2);
             tabPage1.Controls.Add(label4);
-            tabPage1.Controls.Add(button5);
+            tabPage1.Controls.Add(btnProtectFolderDelete);
             tabPage1.Controls.Add(groupBox1);
-            tabPage1.Controls.Add(LV);
+            tabPage1.Controls.Add(ProtectFolderLV);
             tabPage1.Font = new Font("微軟正黑體", 12F);
             tabPage1.Location = new Point(4, 28);
             tabPage1.Margin = new Padding(3, 2, 3, 2);
@@ -1296,7 +1296,7 @@ namespace ZoneEye
             tpExcludeFolders.Controls.Add(label25);
             tpExcludeFolders.Controls.Add(防護資料夾_刪除排除資料夾);
             tpExcludeFolders.Controls.Add(防護資料夾_新增排除資料夾);
-            tpExcludeFolders.Controls.Add(LV2);
+            tpExcludeFolders.Controls.Add(ExcludeFolderLV);
             tpExcludeFolders.Location = new Point(4, 29);
             tpExcludeFolders.Margin = new Padding(3, 2, 3, 2);
             tpExcludeFolders.Name = "tpExcludeFolders";
@@ -1342,21 +1342,21 @@ namespace ZoneEye
             防護資料夾_新增排除資料夾.UseVisualStyleBackColor = true;
             防護資料夾_新增排除資料夾.Click += new EventHandler(防護資料夾_新增排除資料夾_Click);
             // 
-            // LV2
+            // ExcludeFolderLV
             // 
-            LV2.Location = new Point(2, 54);
-            LV2.Margin = new Padding(3, 2, 3, 2);
-            LV2.Name = "LV2";
-            LV2.Size = new Size(542, 163);
-            LV2.TabIndex = 18;
-            LV2.UseCompatibleStateImageBehavior = false;
+            ExcludeFolderLV.Location = new Point(2, 54);
+            ExcludeFolderLV.Margin = new Padding(3, 2, 3, 2);
+            ExcludeFolderLV.Name = "ExcludeFolderLV";
+            ExcludeFolderLV.Size = new Size(542, 163);
+            ExcludeFolderLV.TabIndex = 18;
+            ExcludeFolderLV.UseCompatibleStateImageBehavior = false;
             // 
             // tpExcludeFiles
             // 
             tpExcludeFiles.Controls.Add(label26);
             tpExcludeFiles.Controls.Add(btnDelExcludeFile);
             tpExcludeFiles.Controls.Add(btnAddExcludeFile);
-            tpExcludeFiles.Controls.Add(LV3);
+            tpExcludeFiles.Controls.Add(ExcludeFileLV);
             tpExcludeFiles.Location = new Point(4, 29);
             tpExcludeFiles.Margin = new Padding(3, 2, 3, 2);
             tpExcludeFiles.Name = "tpExcludeFiles";
@@ -1402,14 +1402,14 @@ namespace ZoneEye
             btnAddExcludeFile.UseVisualStyleBackColor = true;
             btnAddExcludeFile.Click += new EventHandler(btnAddExcludeFile_Click);
             // 
-            // LV3
+            // ExcludeFileLV
             // 
-            LV3.Location = new Point(2, 48);
-            LV3.Margin = new Padding(3, 2, 3, 2);
-            LV3.Name = "LV3";
-            LV3.Size = new Size(542, 169);
-            LV3.TabIndex = 22;
-            LV3.UseCompatibleStateImageBehavior = false;
+            ExcludeFileLV.Location = new Point(2, 48);
+            ExcludeFileLV.Margin = new Padding(3, 2, 3, 2);
+            ExcludeFileLV.Name = "ExcludeFileLV";
+            ExcludeFileLV.Size = new Size(542, 169);
+            ExcludeFileLV.TabIndex = 22;
+            ExcludeFileLV.UseCompatibleStateImageBehavior = false;
             // 
             // tpGlobal
             // 
@@ -1417,7 +1417,7 @@ namespace ZoneEye
             tpGlobal.Controls.Add(btnDelGlobalExcludeFile);
             tpGlobal.Controls.Add(btnAddGlobalExcludeFile);
             tpGlobal.Controls.Add(TxtGlobalFileName);
-            tpGlobal.Controls.Add(LV4);
+            tpGlobal.Controls.Add(GlobalExcludeLV);
             tpGlobal.Location = new Point(4, 29);
             tpGlobal.Name = "tpGlobal";
             tpGlobal.Padding = new Padding(3);
@@ -1462,14 +1462,14 @@ namespace ZoneEye
             TxtGlobalFileName.Size = new Size(159, 29);
             TxtGlobalFileName.TabIndex = 24;
             // 
-            // LV4
+            // GlobalExcludeLV
             // 
-            LV4.Location = new Point(6, 47);
-            LV4.Margin = new Padding(3, 2, 3, 2);
-            LV4.Name = "LV4";
-            LV4.Size = new Size(538, 159);
-            LV4.TabIndex = 23;
-            LV4.UseCompatibleStateImageBehavior = false;
+            GlobalExcludeLV.Location = new Point(6, 47);
+            GlobalExcludeLV.Margin = new Padding(3, 2, 3, 2);
+            GlobalExcludeLV.Name = "GlobalExcludeLV";
+            GlobalExcludeLV.Size = new Size(538, 159);
+            GlobalExcludeLV.TabIndex = 23;
+            GlobalExcludeLV.UseCompatibleStateImageBehavior = false;
             // 
             // label4
             // 
@@ -1480,17 +1480,17 @@ namespace ZoneEye
             label4.TabIndex = 10;
             label4.Text = "以下資料夾將排除防護";
             // 
-            // button5
+            // btnProtectFolderDelete
             // 
-            button5.Font = new Font("微軟正黑體", 12F);
-            button5.Location = new Point(537, 147);
-            button5.Margin = new Padding(3, 2, 3, 2);
-            button5.Name = "button5";
-            button5.Size = new Size(99, 33);
-            button5.TabIndex = 6;
-            button5.Text = "刪除";
-            button5.UseVisualStyleBackColor = true;
-            button5.Click += new EventHandler(button5_Click);
+            btnProtectFolderDelete.Font = new Font("微軟正黑體", 12F);
+            btnProtectFolderDelete.Location = new Point(537, 147);
+            btnProtectFolderDelete.Margin = new Padding(3, 2, 3, 2);
+            btnProtectFolderDelete.Name = "btnProtectFolderDelete";
+            btnProtectFolderDelete.Size = new Size(99, 33);
+            btnProtectFolderDelete.TabIndex = 6;
+            btnProtectFolderDelete.Text = "刪除";
+            btnProtectFolderDelete.UseVisualStyleBackColor = true;
+            btnProtectFolderDelete.Click += new EventHandler(btnProtectFolderDelete_Click);
             // 
             // groupBox1
             // 
@@ -1564,15 +1564,15 @@ namespace ZoneEye
             ProtectionPathTxt.Size = new Size(332, 27);
             ProtectionPathTxt.TabIndex = 4;
             // 
-            // LV
+            // ProtectFolderLV
             // 
-            LV.Location = new Point(32, 184);
-            LV.Margin = new Padding(3, 2, 3, 2);
-            LV.Name = "LV";
-            LV.Size = new Size(610, 150);
-            LV.TabIndex = 4;
-            LV.UseCompatibleStateImageBehavior = false;
-            LV.SelectedIndexChanged += new EventHandler(LV_SelectedIndexChanged);
+            ProtectFolderLV.Location = new Point(32, 184);
+            ProtectFolderLV.Margin = new Padding(3, 2, 3, 2);
+            ProtectFolderLV.Name = "ProtectFolderLV";
+            ProtectFolderLV.Size = new Size(610, 150);
+            ProtectFolderLV.TabIndex = 4;
+            ProtectFolderLV.UseCompatibleStateImageBehavior = false;
+            ProtectFolderLV.SelectedIndexChanged += new EventHandler(ProtectFolderLV_SelectedIndexChanged);
             // 
             // tpCentralSync
             // 

@@ -34,10 +34,10 @@ namespace ZoneEye
             _excludePathRepo = new ExcludePathRepository(dbProvider, EvnoRio.Utility.DatabaseType);
             _syncSettingRepo = new SyncSettingRepository(dbProvider, EvnoRio.Utility.DatabaseType);
 
-            ListViewInit(LV, ("資料夾名稱", 100), ("路徑", 270), ("建立日期", 180));
-            ListViewInit(LV2, ("資料夾名稱", 100), ("排除資料夾", 370));
-            ListViewInit(LV3, ("資料夾名稱", 100), ("排除檔案", 370));
-            ListViewInit(LV4, ("資料夾名稱", 100), ("排除檔名", 370));
+            ListViewInit(ProtectFolderLV, ("資料夾名稱", 100), ("路徑", 270), ("建立日期", 180));
+            ListViewInit(ExcludeFolderLV, ("資料夾名稱", 100), ("排除資料夾", 370));
+            ListViewInit(ExcludeFileLV, ("資料夾名稱", 100), ("排除檔案", 370));
+            ListViewInit(GlobalExcludeLV, ("資料夾名稱", 100), ("排除檔名", 370));
             IISLogFolderLVInit();
             SectorInfoLVInit();
             InitServices();
@@ -123,7 +123,7 @@ namespace ZoneEye
 
         private void GetFolderData()
         {
-            LV.Items.Clear();
+            ProtectFolderLV.Items.Clear();
             int seq = 1;
             foreach (var folder in _folderRepo.GetAllFolders())
             {
@@ -131,7 +131,7 @@ namespace ZoneEye
                 li.SubItems.Add(folder.Folder);
                 li.SubItems.Add(folder.Path);
                 li.SubItems.Add(folder.CreateDate.ToString("yyyy/MM/dd HH:mm:ss"));
-                LV.Items.Add(li);
+                ProtectFolderLV.Items.Add(li);
             }
         }
 
@@ -186,7 +186,7 @@ namespace ZoneEye
                 IsolationPathTxt.Text = folderBrowserDialog1.SelectedPath;
         }
 
-        private void button9_Click(object sender, EventArgs e)
+        private void btnBackupSave_Click(object sender, EventArgs e)
         {
             if (string.IsNullOrWhiteSpace(BackPathTxt.Text) || string.IsNullOrWhiteSpace(IsolationPathTxt.Text))
             {
@@ -194,7 +194,7 @@ namespace ZoneEye
                 return;
             }
             var check = SettingValidator.ValidatePaths(BackPathTxt.Text, IsolationPathTxt.Text,
-                LV.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text));
+                ProtectFolderLV.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text));
             if (!check.IsValid)
             {
                 MessageBox.Show(check.ErrorText, "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -221,7 +221,7 @@ namespace ZoneEye
             if (folderBrowserDialog1.ShowDialog() == DialogResult.OK)
             {
                 ProtectionPathTxt.Text = folderBrowserDialog1.SelectedPath;
-                if (CheckListViewDuplicate(LV, 2, ProtectionPathTxt.Text))
+                if (CheckListViewDuplicate(ProtectFolderLV, 2, ProtectionPathTxt.Text))
                 {
                     MessageBox.Show("您所選擇的資料夾已經存在，請重新選擇");
                     ProtectionPathTxt.Text = "";
@@ -242,12 +242,12 @@ namespace ZoneEye
                 MessageBox.Show("不可選擇根目錄，請重新選擇", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            if (CheckListViewDuplicate(LV, 2, path))
+            if (CheckListViewDuplicate(ProtectFolderLV, 2, path))
             {
                 MessageBox.Show("您所選擇的資料夾已經存在，請重新選擇");
                 return;
             }
-            if (IsSubdirectoryInListView(LV, 2, path, out bool? matchParent, out string matchPath))
+            if (IsSubdirectoryInListView(ProtectFolderLV, 2, path, out bool? matchParent, out string matchPath))
             {
                 MessageBox.Show((matchParent == true ? "您所選擇的資料夾位於已防護的資料夾之下：" : "您所選擇的資料夾包含已防護的資料夾：")
                     + matchPath + "，請重新選擇", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -281,9 +281,9 @@ namespace ZoneEye
             }
         }
 
-        private void button5_Click(object sender, EventArgs e)
+        private void btnProtectFolderDelete_Click(object sender, EventArgs e)
         {
-            if (LV.SelectedIndices.Count == 0)
+            if (ProtectFolderLV.SelectedIndices.Count == 0)
             {
                 MessageBox.Show("請選擇要刪除的防護資料夾");
                 return;
@@ -293,16 +293,16 @@ namespace ZoneEye
             if (MessageBox.Show("確定刪除", "資訊", MessageBoxButtons.YesNo) != DialogResult.Yes)
                 return;
 
-            string folder = LV.Items[LV.SelectedIndices[0]].SubItems[1].Text;
-            string path = LV.Items[LV.SelectedIndices[0]].SubItems[2].Text;
+            string folder = ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text;
+            string path = ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text;
             try
             {
                 _folderRepo.DeleteFolder(folder, path);
                 EvnoRio.Utility.WriteLog(EventCode.ProtectPathRemoved, "【刪除防護資料夾】：" + path);
                 GetFolderData();
-                LV2.Items.Clear();
-                LV3.Items.Clear();
-                LV4.Items.Clear();
+                ExcludeFolderLV.Items.Clear();
+                ExcludeFileLV.Items.Clear();
+                GlobalExcludeLV.Items.Clear();
                 Utility.RestartServices();
             }
             catch (Exception ex)
@@ -313,7 +313,7 @@ namespace ZoneEye
 
         private void 防護資料夾_新增排除資料夾_Click(object sender, EventArgs e)
         {
-            if (LV.SelectedItems.Count <= 0)
+            if (ProtectFolderLV.SelectedItems.Count <= 0)
             {
                 MessageBox.Show("請先選擇一個防護資料夾", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -321,8 +321,8 @@ namespace ZoneEye
             if (Utility.ShowLoginForm() == DialogResult.Cancel)
                 return;
 
-            string folder = LV.Items[LV.SelectedIndices[0]].SubItems[1].Text;
-            string protectFolderPath = LV.Items[LV.SelectedIndices[0]].SubItems[2].Text;
+            string folder = ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text;
+            string protectFolderPath = ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text;
             folderBrowserDialog1.SelectedPath = protectFolderPath;
             if (folderBrowserDialog1.ShowDialog() != DialogResult.OK)
                 return;
@@ -334,12 +334,12 @@ namespace ZoneEye
                 MessageBox.Show("排除資料夾必須為防護資料夾之子目錄，請重新選擇", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            if (CheckListViewDuplicate(LV2, 2, path))
+            if (CheckListViewDuplicate(ExcludeFolderLV, 2, path))
             {
                 MessageBox.Show("您所選擇的資料夾已經排除過，請重新選擇");
                 return;
             }
-            if (IsSubdirectoryInListView(LV2, 2, path, out bool? matchParent, out string matchPath))
+            if (IsSubdirectoryInListView(ExcludeFolderLV, 2, path, out bool? matchParent, out string matchPath))
             {
                 MessageBox.Show((matchParent == true ? "您所選擇的資料夾位於已排除的資料夾之下：" : "您所選擇的資料夾包含已排除的資料夾：")
                     + matchPath + "，請重新選擇", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -350,7 +350,7 @@ namespace ZoneEye
             {
                 _excludePathRepo.InsertExcludePath(folder, path);
                 EvnoRio.Utility.WriteLog(EventCode.ExcludeFolderAdded, "【新增排除資料夾】：" + path);
-                GetData4ExcludeLV(folder, protectFolderPath, LV2, ExcludeItemType.Folder);
+                GetData4ExcludeLV(folder, protectFolderPath, ExcludeFolderLV, ExcludeItemType.Folder);
                 Utility.RestartServices();
             }
             catch (Exception ex)
@@ -362,7 +362,7 @@ namespace ZoneEye
 
         private void 防護資料夾_刪除排除資料夾_Click(object sender, EventArgs e)
         {
-            if (LV2.SelectedIndices.Count == 0)
+            if (ExcludeFolderLV.SelectedIndices.Count == 0)
             {
                 MessageBox.Show("請選擇要刪除的資料夾");
                 return;
@@ -372,13 +372,13 @@ namespace ZoneEye
             if (MessageBox.Show("確定刪除", "資訊", MessageBoxButtons.YesNo) != DialogResult.Yes)
                 return;
 
-            string folder = LV2.Items[LV2.SelectedIndices[0]].SubItems[1].Text;
-            string path = LV2.Items[LV2.SelectedIndices[0]].SubItems[2].Text;
+            string folder = ExcludeFolderLV.Items[ExcludeFolderLV.SelectedIndices[0]].SubItems[1].Text;
+            string path = ExcludeFolderLV.Items[ExcludeFolderLV.SelectedIndices[0]].SubItems[2].Text;
             try
             {
                 _excludePathRepo.DeleteExcludePath(folder, path);
                 EvnoRio.Utility.WriteLog(EventCode.ExcludeFolderRemoved, "【刪除排除資料夾】：" + path);
-                GetData4ExcludeLV(LV.Items[LV.SelectedIndices[0]].SubItems[1].Text, LV.Items[LV.SelectedIndices[0]].SubItems[2].Text, LV2, ExcludeItemType.Folder);
+                GetData4ExcludeLV(ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text, ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text, ExcludeFolderLV, ExcludeItemType.Folder);
                 Utility.RestartServices();
             }
             catch (Exception ex)

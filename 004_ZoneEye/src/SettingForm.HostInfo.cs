@@ -42,7 +42,7 @@ namespace ZoneEye
                     label29, CPUThresholdTxt, label31,
                     label30, memoryThresholdTxt, label32,
                     lblNetworkHigh, networkHighThresholdTxt, lblNetworkHighUnit,
-                    button11,
+                    btnHostInfoSave,
                 };
                 // Every control is detached from the tab page first so that the only child added
                 // back is the new layout; groupBox5 is removed and never re-added.
@@ -110,8 +110,8 @@ namespace ZoneEye
                     WrapContents   = false,
                     Margin         = new System.Windows.Forms.Padding(0, 4, 0, 0),
                 };
-                button11.Margin = new System.Windows.Forms.Padding(3, 3, 0, 3);
-                saveRow.Controls.Add(button11);
+                btnHostInfoSave.Margin = new System.Windows.Forms.Padding(3, 3, 0, 3);
+                saveRow.Controls.Add(btnHostInfoSave);
                 // Row 3 is the save row; row 4 stays empty as the stretch row.
                 layout.Controls.Add(saveRow, 0, 3);
 
@@ -121,7 +121,7 @@ namespace ZoneEye
                 // it here at its visual position, otherwise Tab will jump out of order.
                 foreach (System.Windows.Forms.Control c in new System.Windows.Forms.Control[]
                 {
-                    AdapterCombo, EventsCodeTxt, CPUThresholdTxt, memoryThresholdTxt, networkHighThresholdTxt, button11,
+                    AdapterCombo, EventsCodeTxt, CPUThresholdTxt, memoryThresholdTxt, networkHighThresholdTxt, btnHostInfoSave,
                 })
                     c.TabIndex = tab++;
 

@@ -24,7 +24,7 @@ namespace ZoneEye
     {
         private async void btnDelExcludeFile_Click(object sender, EventArgs e)
         {
-            if (LV3.SelectedIndices.Count > 0)
+            if (ExcludeFileLV.SelectedIndices.Count > 0)
             {
                 // A fresh login is required before an exclude path can be deleted.
                 if (Utility.ShowLoginForm() == DialogResult.Cancel)
@@ -39,8 +39,8 @@ namespace ZoneEye
                             // The folder and path are read from the selection on the UI thread
                             // before Task.Run, because the ListView must not be touched from the
                             // worker thread.
-                            var folder = LV3.Items[LV3.SelectedIndices[0]].SubItems[1].Text;
-                            var filePath = LV3.Items[LV3.SelectedIndices[0]].SubItems[2].Text;
+                            var folder = ExcludeFileLV.Items[ExcludeFileLV.SelectedIndices[0]].SubItems[1].Text;
+                            var filePath = ExcludeFileLV.Items[ExcludeFileLV.SelectedIndices[0]].SubItems[2].Text;
 
                             await Task.Run(() =>
                             {
@@ -49,15 +49,15 @@ namespace ZoneEye
                             });
 
                             // The reload runs through Invoke because the list control belongs to
-                            // the UI thread. It uses the protection folder selected in LV; with no
-                            // selection in LV, SelectedIndices[0] throws and the catch shows the
+                            // the UI thread. It uses the protection folder selected in ProtectFolderLV; with no
+                            // selection in ProtectFolderLV, SelectedIndices[0] throws and the catch shows the
                             // message.
                             this.Invoke(new Action(() =>
                             {
                                 GetData4ExcludeLV(
-                                    LV.Items[LV.SelectedIndices[0]].SubItems[1].Text,
-                                    LV.Items[LV.SelectedIndices[0]].SubItems[2].Text,
-                                    LV3, ExcludeItemType.File);
+                                    ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text,
+                                    ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text,
+                                    ExcludeFileLV, ExcludeItemType.File);
                             }));
 
                             // The services are restarted after each change to the exclude list.
@@ -202,7 +202,7 @@ namespace ZoneEye
         private void btnAddGlobalExcludeFile_Click(object sender, EventArgs e)
         {
             // 先驗證是否有選到防護資料夾
-            if (LV.SelectedItems.Count <= 0)
+            if (ProtectFolderLV.SelectedItems.Count <= 0)
             {
                 MessageBox.Show("請先選擇一個防護資料夾", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -216,10 +216,10 @@ namespace ZoneEye
             }
 
             // 取得選中的防護資料夾資訊
-            string folder = LV.Items[LV.SelectedIndices[0]].SubItems[1].Text;    // 資料夾
+            string folder = ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text;    // 資料夾
             // filePath is not passed to the insert; the global exclude is stored by file name and
             // folder only.
-            string filePath = LV.Items[LV.SelectedIndices[0]].SubItems[2].Text;    // 檔案路徑（雖然這邊沒用到，但可以留著）
+            string filePath = ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text;    // 檔案路徑（雖然這邊沒用到，但可以留著）
             string fileName = TxtGlobalFileName.Text;                              // 排除檔案名
 
             try
@@ -229,9 +229,9 @@ namespace ZoneEye
 
                 // 重新載入排除清單
                 GetData4ExcludeLV(
-                    LV.Items[LV.SelectedIndices[0]].SubItems[1].Text,
-                    LV.Items[LV.SelectedIndices[0]].SubItems[2].Text,
-                    LV4, ExcludeItemType.Global);
+                    ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text,
+                    ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text,
+                    GlobalExcludeLV, ExcludeItemType.Global);
 
                 Utility.RestartServices();
             }
@@ -246,7 +246,7 @@ namespace ZoneEye
 
         private async void btnDelGlobalExcludeFile_Click(object sender, EventArgs e)
         {
-            if (LV4.SelectedIndices.Count > 0)
+            if (GlobalExcludeLV.SelectedIndices.Count > 0)
             {
                 var confirmResult = MessageBox.Show("確定刪除", "資訊", MessageBoxButtons.YesNo);
                 if (confirmResult == DialogResult.Yes)
@@ -255,8 +255,8 @@ namespace ZoneEye
                     {
                         await LoadingHelper.ShowLoadingAsync(async () =>
                         {
-                            var folder = LV4.Items[LV4.SelectedIndices[0]].SubItems[1].Text;
-                            var filePath = LV4.Items[LV4.SelectedIndices[0]].SubItems[2].Text;
+                            var folder = GlobalExcludeLV.Items[GlobalExcludeLV.SelectedIndices[0]].SubItems[1].Text;
+                            var filePath = GlobalExcludeLV.Items[GlobalExcludeLV.SelectedIndices[0]].SubItems[2].Text;
 
                             await Task.Run(() =>
                             {
@@ -267,9 +267,9 @@ namespace ZoneEye
                             this.Invoke(new Action(() =>
                             {
                                 GetData4ExcludeLV(
-                                    LV.Items[LV.SelectedIndices[0]].SubItems[1].Text,
-                                    LV.Items[LV.SelectedIndices[0]].SubItems[2].Text,
-                                    LV4, ExcludeItemType.Global);
+                                    ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text,
+                                    ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text,
+                                    GlobalExcludeLV, ExcludeItemType.Global);
                             }));
 
                             Utility.RestartServices();

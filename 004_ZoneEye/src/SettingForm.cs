@@ -117,7 +117,7 @@ namespace ZoneEye
             }
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void btnIISLogDelete_Click(object sender, EventArgs e)
         {
             if (IISLogFolderLV.SelectedIndices.Count > 0)
             {
@@ -309,7 +309,7 @@ namespace ZoneEye
 
         }
         #endregion 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnDiskAlertSave_Click(object sender, EventArgs e)
         {
             if (DiskInfoCombo.SelectedIndex > -1 && !string.IsNullOrWhiteSpace(FireLine.Text))
             {
@@ -406,7 +406,7 @@ namespace ZoneEye
             }
         }
 
-        private void button3_Click(object sender, EventArgs e)
+        private void btnDiskAlertDelete_Click(object sender, EventArgs e)
         {
             if (DiskInfoLV.SelectedIndices.Count > 0)
             {
@@ -432,7 +432,7 @@ namespace ZoneEye
 
         #region EmailSetting
 
-        private void button10_Click(object sender, EventArgs e)
+        private void btnMailTest_Click(object sender, EventArgs e)
         {
             if (TestMailTxt.Text == "")
             {
@@ -461,7 +461,7 @@ namespace ZoneEye
 
         }
 
-        private void button8_Click(object sender, EventArgs e)
+        private void btnMailSave_Click(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(SenderMailTxt.Text))
             {
@@ -498,7 +498,7 @@ namespace ZoneEye
         }
         #endregion
 
-        private void button11_Click(object sender, EventArgs e)
+        private void btnHostInfoSave_Click(object sender, EventArgs e)
         {
             SaveHostInfoFromTab();
         }
@@ -595,26 +595,26 @@ namespace ZoneEye
             }
         }
 
-        private void LV_SelectedIndexChanged(object sender, EventArgs e)
+        private void ProtectFolderLV_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (LV.SelectedIndices.Count == 0)
+            if (ProtectFolderLV.SelectedIndices.Count == 0)
             {
                 防護資料夾_新增排除資料夾.Enabled = false;
                 this.btnAddExcludeFile.Enabled = false;
-                LV2.Items.Clear();
-                LV3.Items.Clear();
+                ExcludeFolderLV.Items.Clear();
+                ExcludeFileLV.Items.Clear();
                 return;
             }
             防護資料夾_新增排除資料夾.Enabled = true;
             this.btnAddExcludeFile.Enabled = true;
-            GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV2, EvnoRio.Enum.ExcludeItemType.Folder);
-            GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV3, EvnoRio.Enum.ExcludeItemType.File);
-            GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV4, EvnoRio.Enum.ExcludeItemType.Global);
+            GetData4ExcludeLV(this.ProtectFolderLV.Items[this.ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text, this.ProtectFolderLV.Items[this.ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text, ExcludeFolderLV, EvnoRio.Enum.ExcludeItemType.Folder);
+            GetData4ExcludeLV(this.ProtectFolderLV.Items[this.ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text, this.ProtectFolderLV.Items[this.ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text, ExcludeFileLV, EvnoRio.Enum.ExcludeItemType.File);
+            GetData4ExcludeLV(this.ProtectFolderLV.Items[this.ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text, this.ProtectFolderLV.Items[this.ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text, GlobalExcludeLV, EvnoRio.Enum.ExcludeItemType.Global);
         }
 
         private void btnAddExcludeFile_Click(object sender, EventArgs e)
         {
-            if (LV.SelectedItems.Count <= 0)
+            if (ProtectFolderLV.SelectedItems.Count <= 0)
             {
                 MessageBox.Show("請先選擇一個防護資料夾", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -624,8 +624,8 @@ namespace ZoneEye
                 return;
             }
 
-            string folderName = LV.Items[LV.SelectedIndices[0]].SubItems[1].Text;
-            string protectFolderPath = LV.Items[LV.SelectedIndices[0]].SubItems[2].Text;
+            string folderName = ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text;
+            string protectFolderPath = ProtectFolderLV.Items[ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text;
             var openFileDialog = new OpenFileDialog
             {
                 InitialDirectory = protectFolderPath,
@@ -638,14 +638,14 @@ namespace ZoneEye
                 var newFiles = new List<string>();
 
                 // 確認檔案是否屬於任何一個防護資料夾
-                if (LV.Items.Cast<ListViewItem>().Any(
+                if (ProtectFolderLV.Items.Cast<ListViewItem>().Any(
                     item => filePathArr.Any(filePath => filePath.StartsWith(item.SubItems[2].Text))) == false)
                 {
                     MessageBox.Show("選定的檔案不屬於任何防護資料夾，無法新增。", "錯誤", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
 
-                var excludeFilePaths = this.LV3.Items.Cast<ListViewItem>().Select(x => x.SubItems[2].Text);
+                var excludeFilePaths = this.ExcludeFileLV.Items.Cast<ListViewItem>().Select(x => x.SubItems[2].Text);
                 var message = "";
                 foreach (var filePath in filePathArr)
                 {
@@ -653,10 +653,10 @@ namespace ZoneEye
                     {
                         message += filePath + Environment.NewLine;
                     }
-                    else if (LV2.Items.Count > 0)
+                    else if (ExcludeFolderLV.Items.Count > 0)
                     {
                         bool isExcluded = false;
-                        foreach (var item in LV2.Items)
+                        foreach (var item in ExcludeFolderLV.Items)
                         {
                             if (Utility.IsSubdirectory(((ListViewItem)item).SubItems[2].Text, filePath))
                             {
@@ -680,7 +680,7 @@ namespace ZoneEye
                     try
                     {
                         _excludePathRepo.InsertBatchExcludeFiles(newFiles, folderName);
-                        GetData4ExcludeLV(this.LV.Items[this.LV.SelectedIndices[0]].SubItems[1].Text, this.LV.Items[this.LV.SelectedIndices[0]].SubItems[2].Text, LV3, EvnoRio.Enum.ExcludeItemType.File);
+                        GetData4ExcludeLV(this.ProtectFolderLV.Items[this.ProtectFolderLV.SelectedIndices[0]].SubItems[1].Text, this.ProtectFolderLV.Items[this.ProtectFolderLV.SelectedIndices[0]].SubItems[2].Text, ExcludeFileLV, EvnoRio.Enum.ExcludeItemType.File);
                     }
                     catch (Exception ex)
                     {
