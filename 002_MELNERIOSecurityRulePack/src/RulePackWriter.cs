@@ -49,9 +49,9 @@ public sealed class RulePackWriter
             throw new RulePackException(RulePackError.LimitExceeded, "檔頭過大。");
         var plain = Encoding.UTF8.GetBytes(content.ToJson());
 
-        var prefix = new byte[12];
+        var prefix = new byte[RulePackFormat.PrefixLength];
         RulePackFormat.Magic.CopyTo(prefix, 0);
-        prefix[4] = 1;
+        prefix[4] = RulePackFormat.FormatVersion;
         prefix[5] = signatureKeyId;
         prefix[6] = encKeyId;
         prefix[7] = 0;
@@ -59,15 +59,15 @@ public sealed class RulePackWriter
 
         // ---- 加密：AAD =〔固定標頭 12 位元組 + 明文檔頭〕；檔頭任一位元被改到解密就會失敗 ----
         var aad = prefix.Concat(hdrBytes).ToArray();
-        var nonce = RandomNumberGenerator.GetBytes(12);
+        var nonce = RandomNumberGenerator.GetBytes(RulePackFormat.NonceLength);
         var cipher = new byte[plain.Length];
-        var tag = new byte[16];
+        var tag = new byte[RulePackFormat.TagLength];
         // The key is derived per version, so changing header.Version after this point would make
         // the bundle undecryptable.
         var key = RulePackFormat.DeriveKey(master, header.Version);
         try
         {
-            using var gcm = new AesGcm(key, 16);
+            using var gcm = new AesGcm(key, RulePackFormat.TagLength);
             gcm.Encrypt(nonce, plain, cipher, tag, aad);
         }
         finally
@@ -94,7 +94,7 @@ public sealed class RulePackWriter
             HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         // P1363 output is r‖s with fixed-size fields; 64 bytes means a 256-bit curve, so any other
         // key size is rejected here.
-        if (sig.Length != 64)
+        if (sig.Length != RulePackFormat.SignatureLength)
             throw new RulePackException(RulePackError.BadSignature,
                 "簽章金鑰必須是 ECDSA P-256。");
 
