@@ -42,8 +42,7 @@ namespace ZoneEyeLogWS.Repositories
 
             // Dapper opens the closed connection itself, and the default buffered Query loads
             // every row before the using disposes the connection.
-            var res = connection.Query<LogFileTable>(queryString);
-            return res;
+            return connection.Query<LogFileTable>(queryString);
         }
 
         /// <summary>

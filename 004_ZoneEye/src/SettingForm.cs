@@ -144,18 +144,15 @@ namespace ZoneEye
         }
         private bool CheckListViewDuplicate(ListView CheckListView, int ColumnIndex, string ComparerPath)
         {
-            bool result = false;
-
-            string comparer = ComparerPath;
             foreach (var itemObj in CheckListView.Items)
             {
-                if (((ListViewItem)itemObj).SubItems[ColumnIndex].Text.Equals(comparer, StringComparison.OrdinalIgnoreCase))
+                if (((ListViewItem)itemObj).SubItems[ColumnIndex].Text.Equals(ComparerPath, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
             }
 
-            return result;
+            return false;
         }
 
 
@@ -181,7 +178,7 @@ namespace ZoneEye
                 if (Utility.IsSubdirectory(existingPath, ComparerPath) ||
                     Utility.IsSubdirectory(ComparerPath, existingPath))
                 {
-                    matchParent = Utility.IsSubdirectory(existingPath, ComparerPath) ? true : false;
+                    matchParent = Utility.IsSubdirectory(existingPath, ComparerPath);
                     matchPath = existingPath;
                     return true;
                 }

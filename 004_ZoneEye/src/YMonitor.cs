@@ -122,10 +122,10 @@ namespace ZoneEye
             progressBar.Size = new System.Drawing.Size(120, 120);
             progressBar.StartAngle = 270;
             progressBar.Style = ProgressBarStyle.Continuous;
-            progressBar.SubscriptColor = System.Drawing.Color.FromArgb(((int)(((byte)(166)))), ((int)(((byte)(166)))), ((int)(((byte)(166)))));
+            progressBar.SubscriptColor = System.Drawing.Color.FromArgb(166, 166, 166);
             progressBar.SubscriptMargin = new System.Windows.Forms.Padding(10, -35, 0, 0);
             progressBar.SubscriptText = "";
-            progressBar.SuperscriptColor = System.Drawing.Color.FromArgb(((int)(((byte)(166)))), ((int)(((byte)(166)))), ((int)(((byte)(166)))));
+            progressBar.SuperscriptColor = System.Drawing.Color.FromArgb(166, 166, 166);
             progressBar.SuperscriptMargin = new System.Windows.Forms.Padding(10, 35, 0, 0);
             progressBar.SuperscriptText = "";
             progressBar.TabIndex = 0;

@@ -20,7 +20,7 @@ namespace ZoneEye.Module
             {
                 // The index is found by display text, so if two items have the same Text, the
                 // first one is selected.
-                cbo.SelectedIndex = cbo.FindStringExact(item.Text.ToString());
+                cbo.SelectedIndex = cbo.FindStringExact(item.Text);
             }
             else
             {

@@ -51,7 +51,7 @@ namespace ZoneEye.Module
             save.FileName = FileName;
             if (save.ShowDialog() == DialogResult.OK)
             {
-                string filePath = save.FileName.ToString(); //獲得檔案路徑
+                string filePath = save.FileName; //獲得檔案路徑
                 int rowcount, recordcount = 0;
                 rowcount = TableName.Rows.Count;
 
@@ -162,7 +162,7 @@ namespace ZoneEye.Module
 
             if (save.ShowDialog() == DialogResult.OK)
             {
-                string filePath = save.FileName.ToString(); //獲得檔案路徑
+                string filePath = save.FileName; //獲得檔案路徑
                 int rowcount = 0, recordcount = 0;
                 rowcount = data.SheetDataTables.Sum(x => x.Rows.Count);
 

@@ -203,9 +203,7 @@ else
         {
             try
             {
-                var success = await _eventLogSyncService.SyncEventLogAsync();
-                
-                return success;
+                return await _eventLogSyncService.SyncEventLogAsync();
             }
             catch (Exception ex)
             {
@@ -221,8 +219,7 @@ else
         {
             try
             {
-                var success = await _diskLogSyncService.SyncDiskLogAsync();
-                return success;
+                return await _diskLogSyncService.SyncDiskLogAsync();
             }
             catch (Exception ex)
             {
@@ -238,8 +235,7 @@ else
         {
             try
             {
-                var success = await _compareLogSyncService.SyncCompareLogAsync();
-                return success;
+                return await _compareLogSyncService.SyncCompareLogAsync();
             }
             catch (Exception ex)
             {
@@ -255,8 +251,7 @@ else
         {
             try
             {
-                var success = await _dbKeywordLogSyncService.SyncDbKeywordAsync();
-                return success;
+                return await _dbKeywordLogSyncService.SyncDbKeywordAsync();
             }
             catch (Exception ex)
             {
@@ -272,8 +267,7 @@ else
         {
             try
             {
-                var success = await _actionLogSyncService.SyncActionLogAsync();
-                return success;
+                return await _actionLogSyncService.SyncActionLogAsync();
             }
             catch (Exception ex)
             {
@@ -289,8 +283,7 @@ else
         {
             try
             {
-                var success = await _sysLogSyncService.SyncSysLogAsync();
-                return success;
+                return await _sysLogSyncService.SyncSysLogAsync();
             }
             catch (Exception ex)
             {
@@ -306,8 +299,7 @@ else
         {
             try
             {
-                var success = await _osEventLogSyncService.SyncOsEventLogAsync();
-                return success;
+                return await _osEventLogSyncService.SyncOsEventLogAsync();
             }
             catch (Exception ex)
             {
