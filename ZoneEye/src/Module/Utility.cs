@@ -38,7 +38,7 @@ namespace ZoneEye.Module
         /// Writes one DataTable to a single sheet: header row at index 0, then one row per data row
         /// at index i + 1, every cell as the value's ToString() text.
         /// </summary>
-        public static void ExportDataToExcel(DataTable TableName)
+        public static void ExportDataToExcel(DataTable table)
         {
             var FileName = GenerateFileName();
 
@@ -53,7 +53,7 @@ namespace ZoneEye.Module
             {
                 string filePath = save.FileName; //獲得檔案路徑
                 int rowcount, recordcount = 0;
-                rowcount = TableName.Rows.Count;
+                rowcount = table.Rows.Count;
 
                 IWorkbook workbook;
                 // The user's chosen extension picks the format: ".xlsx" gives XSSF, ".xls" gives
@@ -77,19 +77,19 @@ namespace ZoneEye.Module
                 try
                 {
                     IRow rowHeader = baseSheet.CreateRow(0);
-                    for (int i = 0; i < TableName.Columns.Count; i++)
+                    for (int i = 0; i < table.Columns.Count; i++)
                     {
-                        rowHeader.CreateCell(i).SetCellValue(TableName.Columns[i].ColumnName);
+                        rowHeader.CreateCell(i).SetCellValue(table.Columns[i].ColumnName);
                     }
 
-                    for (int i = 0; i < TableName.Rows.Count; i++)
+                    for (int i = 0; i < table.Rows.Count; i++)
                     {
                         IRow row = baseSheet.CreateRow(i + 1);
-                        for (int j = 0; j < TableName.Columns.Count; j++)
+                        for (int j = 0; j < table.Columns.Count; j++)
                         {
                             // Every value is stored as text, so numbers and dates lose their cell
                             // type in the workbook; DBNull becomes an empty string.
-                            row.CreateCell(j).SetCellValue(TableName.Rows[i][j].ToString());
+                            row.CreateCell(j).SetCellValue(table.Rows[i][j].ToString());
                         }
                         recordcount++;
                         // Pumps the UI message loop per row so the window keeps repainting during
@@ -287,10 +287,10 @@ namespace ZoneEye.Module
             {
                 // Assumes sourcePath starts with sourceRootPath; the prefix is cut by length only,
                 // without comparing text.
-                var destinationPath = sourcePath.Substring(sourceRootPath.Length);
+                var relativePath = sourcePath.Substring(sourceRootPath.Length);
                 // If the remainder starts with a separator, Path.Combine treats it as rooted and
                 // drops targetPath, so sourceRootPath is expected to end with a separator.
-                var resultDestination = Path.Combine(targetPath, destinationPath);
+                var resultDestination = Path.Combine(targetPath, relativePath);
                 string fileName = Path.GetFileName(sourcePath);
 
                 // Strips the file name from the end to get the folder to create, keeping the
@@ -480,12 +480,12 @@ namespace ZoneEye.Module
         /// pwd_hash is always assigned: empty for blank input, otherwise the SHA-256 of the input,
         /// whether or not it matches.
         /// </summary>
-        public static bool IsLoginSuccess(string txbPwd, out string pwd_hash)
+        public static bool IsLoginSuccess(string password, out string pwd_hash)
         {
             pwd_hash = "";
-            if (string.IsNullOrWhiteSpace(txbPwd)) return false;
+            if (string.IsNullOrWhiteSpace(password)) return false;
 
-            pwd_hash = EvnoRio.Utility.HashDataWithSHA256(txbPwd);
+            pwd_hash = EvnoRio.Utility.HashDataWithSHA256(password);
             using (IDbConnection conn = EvnoRio.DataAccess.DatabaseFactory.CreateDatabaseProvider(EvnoRio.Utility.DatabaseType, Utility.ConnString).GetConnection())
             {
                 conn.Open();
@@ -497,16 +497,7 @@ namespace ZoneEye.Module
                 var parameters = new { pwd = pwd_hash };
 
                 // No matching row yields default(int) 0, so only a match returns true.
-                int result = conn.QueryFirstOrDefault<int>(query, parameters);
-
-                if (result == 1)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
-                }
+                return conn.QueryFirstOrDefault<int>(query, parameters) == 1;
             }
         }
 
