@@ -98,6 +98,8 @@ public class LogRepositoriesTests
         new LogWS.WindowsEventLogRepository().InsertEventLog("Security", 4625, "登入失敗", day.AddHours(10));
         var range = new DynamicParameters(new { startDate = day, endDate = day.AddDays(1) });
         Assert.Equal("4625", Reader().GetAllWindowsEventLogs(range).Single().EventNo);
+        var recent = Reader().GetWindowsEventLogs().Single();
+        Assert.Equal(("Security", "4625", "登入失敗"), (recent.Source, recent.EventNo, recent.Content));
     }
 
     [Fact]

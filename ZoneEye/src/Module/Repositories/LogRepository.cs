@@ -41,13 +41,13 @@ namespace ZoneEye.Module.Repositories
             }
         }
 
-        public IEnumerable<WindowsLog> GetWindowsEventLogs()
+        public IEnumerable<WindowsEventLog> GetWindowsEventLogs()
         {
             using (IDbConnection db = _dbProvider.GetConnection())
             {
                 string strSQL = _databaseType == "MSSQL" ? "SELECT TOP 200 * FROM WindowsEventLog ORDER BY CreateDate DESC" : "SELECT * FROM WindowsEventLog ORDER BY CreateDate DESC LIMIT 200";
 
-                return db.Query<WindowsLog>(strSQL);
+                return db.Query<WindowsEventLog>(strSQL);
             }
         }
 
