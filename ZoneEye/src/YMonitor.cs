@@ -285,11 +285,12 @@ namespace ZoneEye
 
             timer = new System.Threading.Timer(e =>
             {
-                // 获取总磁盘容量
-                long totalSpace = 600885625856L;  // 假设为一个固定值
+                // 获取总磁盘容量（與 CheckDrive 同一個系統磁碟）
+                DriveInfo driveInfo = new DriveInfo(Environment.SystemDirectory == "" ? "/" : Path.GetPathRoot(Environment.SystemDirectory));
+                long totalSpace = driveInfo.TotalSize;
 
-                // 获取可用磁盘容量，并在原值附近小幅度变化
-                long freeSpace = GenerateRandomNumberAround(366772420608L);
+                // 获取可用磁盘容量
+                long freeSpace = driveInfo.TotalFreeSpace;
 
                 // 计算已使用磁盘容量
                 long usedSpace = totalSpace - freeSpace;

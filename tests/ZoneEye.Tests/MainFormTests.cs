@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Windows.Forms;
 using ZoneEye;
 
@@ -9,7 +10,14 @@ public class MainFormTests
         TestDb.Create();
         using var main = new MainForm();
         main.Show(); // Load opens the dashboard
-        Assert.IsType<YMonitor>(Assert.Single(main.MdiChildren));
+        var monitor = Assert.IsType<YMonitor>(Assert.Single(main.MdiChildren));
+
+        // The info timer's tick shows the system drive's real size.
+        var total = monitor.Controls.Find("labelTotalSpace", true).Single();
+        total.Text = "";
+        ((System.Threading.Timer)typeof(YMonitor).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor)).Change(0, Timeout.Infinite);
+        for (var until = DateTime.Now.AddSeconds(10); total.Text == "" && DateTime.Now < until;) Application.DoEvents();
+        Assert.Equal($"總空間: {new DriveInfo("/").TotalSize / 1024 / 1024} MB", total.Text);
 
         var menu = main.Controls.OfType<ToolStrip>().Single().Items.OfType<ToolStripButton>();
         foreach (var text in new[] { "基本設定", "資料庫關鍵字檢查結果", "紀錄檔監控", "防護監控資訊" })
