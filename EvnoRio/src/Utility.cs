@@ -100,6 +100,31 @@ public partial class Utility
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
     /// <summary>
+    /// 登入密碼的儲存值：PBKDF2-SHA256 加隨機鹽，「鹽:金鑰」兩段 Base64（57 字，放得進原本 64 字的 SHA-256 hex 欄位）。
+    /// </summary>
+    public static string HashPassword(string password)
+    {
+        byte[] salt = new byte[16];
+        using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
+        return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(DerivePasswordKey(password, salt));
+    }
+
+    /// <summary>比對密碼與儲存值；沒有「:」的是出廠或舊版留下的 SHA-256 hex。</summary>
+    public static bool VerifyPassword(string password, string stored)
+    {
+        if (string.IsNullOrEmpty(stored)) return false;
+        int sep = stored.IndexOf(':');
+        if (sep < 0) return string.Equals(stored, HashDataWithSHA256(password), StringComparison.OrdinalIgnoreCase);
+        byte[] key = DerivePasswordKey(password, Convert.FromBase64String(stored.Substring(0, sep)));
+        return CryptographicOperations.FixedTimeEquals(key, Convert.FromBase64String(stored.Substring(sep + 1)));
+    }
+
+    private static byte[] DerivePasswordKey(string password, byte[] salt)
+    {
+        using (var kdf = new Rfc2898DeriveBytes(password, salt, 100000, HashAlgorithmName.SHA256)) return kdf.GetBytes(24);
+    }
+
+    /// <summary>
     /// 密碼規則：長度 min～max，只含可見 ASCII（不可含空白與中文），且同時有英文大寫、小寫、數字及符號。
     /// </summary>
     public static bool IsPasswordValid(string password, int minLength, int maxLength) =>

@@ -56,9 +56,9 @@ namespace ZoneEye {
             }
 
             try {
-                // Filled with the hash of the entered password and then used to test for the
-                // factory default.
-                string pwdHash = null; //驗證成功後的密碼 hash
+                // Filled with the stored value that the entered password matched; the factory-default
+                // test takes the SHA-256 of the entered password.
+                string pwdHash = null; //驗證成功後的密碼儲存值
 
                 if (ZoneEye.Module.Utility.IsLoginSuccess(txbPwd.Text, out pwdHash))
                 {
@@ -70,7 +70,7 @@ namespace ZoneEye {
                     var settingRepo = new SettingRepository(DatabaseFactory.CreateDatabaseProvider(EvnoRio.Utility.DatabaseType, EvnoRio.Utility.ConnectionString), EvnoRio.Utility.DatabaseType);
                     // Runs only after a good login, so the first-password form can assume the
                     // current password is known.
-                    if (settingRepo.IsFactoryDefaultPassword(pwdHash))
+                    if (settingRepo.IsFactoryDefaultPassword(EvnoRio.Utility.HashDataWithSHA256(txbPwd.Text)))
                     {
                         using (var firstPwdForm = new FirstPasswordForm(settingRepo, pwdHash))
                         {

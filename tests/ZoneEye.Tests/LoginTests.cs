@@ -24,5 +24,10 @@ public class LoginTests
         Assert.False(LoginRule.IsLoginSuccess(FactoryPassword, out _));
         Assert.True(LoginRule.IsLoginSuccess("N3w-Strong!Pass", out string newHash));
         Assert.False(repo.IsFactoryDefaultPassword(newHash));
+        // The new password is kept salted: not as its bare SHA-256, and not the same twice.
+        Assert.NotEqual(EvnoRio.Utility.HashDataWithSHA256("N3w-Strong!Pass"), newHash);
+        repo.ChangePwd("N3w-Strong!Pass", newHash);
+        Assert.True(LoginRule.IsLoginSuccess("N3w-Strong!Pass", out string againHash));
+        Assert.NotEqual(newHash, againHash);
     }
 }

@@ -477,27 +477,25 @@ namespace ZoneEye.Module
         }
 
         /// <summary>
-        /// pwd_hash is always assigned: empty for blank input, otherwise the SHA-256 of the input,
-        /// whether or not it matches.
+        /// pwd_hash is always assigned: the stored password value that matched (the key that ChangePwd
+        /// and ResetPassword update by), or empty when none matched.
         /// </summary>
         public static bool IsLoginSuccess(string password, out string pwd_hash)
         {
             pwd_hash = "";
             if (string.IsNullOrWhiteSpace(password)) return false;
 
-            pwd_hash = EvnoRio.Utility.HashDataWithSHA256(password);
             using (IDbConnection conn = EvnoRio.DataAccess.DatabaseFactory.CreateDatabaseProvider(EvnoRio.Utility.DatabaseType, Utility.ConnString).GetConnection())
             {
                 conn.Open();
                 // Both database types use the same query text.
                 string query = EvnoRio.Utility.DatabaseType == "MSSQL"
-                    ? "SELECT 1 FROM [Setting] WHERE YDPwd = @pwd"
-                    : "SELECT 1 FROM [Setting] WHERE YDPwd = @pwd";
+                    ? "SELECT YDPwd FROM [Setting]"
+                    : "SELECT YDPwd FROM [Setting]";
 
-                var parameters = new { pwd = pwd_hash };
-
-                // No matching row yields default(int) 0, so only a match returns true.
-                return conn.QueryFirstOrDefault<int>(query, parameters) == 1;
+                // Each stored value has its own salt, so the match is made here and not in the query.
+                pwd_hash = conn.Query<string>(query).FirstOrDefault(stored => EvnoRio.Utility.VerifyPassword(password, stored)) ?? "";
+                return pwd_hash != "";
             }
         }
 

@@ -139,7 +139,7 @@ namespace ZoneEye.Module.Repositories
                 // 首次登入留下的是 SHA-256，舊版才是 AES 密文；相容兩者。
                 if (IsSha256Hex(encryptedPwd))
                 {
-                    // 明文不可逆，不能 ChangePwd（它會 SHA-256）；直接把現行密碼(SHA-256)強制改回出廠(密文雜湊)
+                    // 明文不可逆，不能 ChangePwd（它會把雜湊再雜湊一次）；直接把現行密碼的儲存值強制改回出廠(密文雜湊)
                     string sql0 = _databaseType == "MSSQL"
                         ? "UPDATE Setting SET YDPwd = @NewPassword WHERE YDPwd = @OldPassword"
                         : "UPDATE Setting SET YDPwd = @NewPassword WHERE YDPwd = @OldPassword";
@@ -161,7 +161,7 @@ namespace ZoneEye.Module.Repositories
 
         public void ChangePwd(string pwd_new, string pwd_old_hash)
         {
-            pwd_new = EvnoRio.Utility.HashDataWithSHA256(pwd_new);
+            pwd_new = EvnoRio.Utility.HashPassword(pwd_new);
             using (IDbConnection conn = _dbProvider.GetConnection())
             {
                 conn.Open();
