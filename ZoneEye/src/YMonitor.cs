@@ -264,15 +264,6 @@ namespace ZoneEye
                 }
             }
         }
-        static long GenerateRandomNumberAround(long number)
-        {
-            Random random = new Random();
-            double percentage = 0.3;
-            long minValue = (long)(number - number * percentage);
-            long maxValue = (long)(number + number * percentage);
-
-            return (long)(random.NextDouble() * (maxValue - minValue) + minValue);
-        }
 
 
         void InfoUpdateTimer(double CheckMinute)
